@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+using FieldbusAnalyzer.App.ViewModels;
+using FieldbusAnalyzer.Core.Canopen;
+using FieldbusAnalyzer.Core.Common;
+using FieldbusAnalyzer.Core.Sessions;
+using FieldbusAnalyzer.Infrastructure;
+
+namespace FieldbusAnalyzer.App.Views
+{
+    public partial class CanopenView : UserControl
+    {
+        /// <summary>
+        /// InitializeComponent loads the control's XAML; without it the view stays empty.
+        /// </summary>
+        public CanopenView() { InitializeComponent(); }
+    }
+}
