@@ -1,4 +1,3 @@
-using FieldbusAnalyzer.Core.Models;
 
 namespace FieldbusAnalyzer.Core.EtherNetIP.Models;
 
