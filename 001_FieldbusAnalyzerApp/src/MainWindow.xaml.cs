@@ -1,7 +1,5 @@
 using System.Windows;
 using FieldbusAnalyzer.Core.Modbus;
-using FieldbusAnalyzer.Core.Sessions;
-using ModernWpf.Controls;
 
 namespace FieldbusAnalyzer.App
 {

@@ -1,8 +1,7 @@
 using System.Windows.Controls;
 using FieldbusAnalyzer.App.ViewModels;
-using FieldbusAnalyzer.Core.Canopen;
+using FieldbusAnalyzer.Core.CANopen;
 using FieldbusAnalyzer.Core.Common;
-using FieldbusAnalyzer.Core.Sessions;
 using FieldbusAnalyzer.Infrastructure;
 
 namespace FieldbusAnalyzer.App.Views

@@ -1,8 +1,7 @@
 using System.Windows.Controls;
 using FieldbusAnalyzer.App.ViewModels;
 using FieldbusAnalyzer.Core.Common;
-using FieldbusAnalyzer.Core.Eip;
-using FieldbusAnalyzer.Core.Sessions;
+using FieldbusAnalyzer.Core.EtherNetIP;
 using FieldbusAnalyzer.Infrastructure;
 
 namespace FieldbusAnalyzer.App.Views

@@ -3,10 +3,8 @@ using System.Windows.Controls;
 using FieldbusAnalyzer.App.ViewModels;
 using FieldbusAnalyzer.Core.Common;
 using FieldbusAnalyzer.Core.Modbus;
-using FieldbusAnalyzer.Core.Sessions;
 using FieldbusAnalyzer.Infrastructure;
 using Microsoft.Win32;
-using ModernWpf.Controls;
 using Loc = FieldbusAnalyzer.App.Localization.Loc;
 
 namespace FieldbusAnalyzer.App.Views

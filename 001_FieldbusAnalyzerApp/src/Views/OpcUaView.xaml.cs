@@ -2,7 +2,6 @@ using System.Windows.Controls;
 using FieldbusAnalyzer.App.ViewModels;
 using FieldbusAnalyzer.Core.Common;
 using FieldbusAnalyzer.Core.OpcUa;
-using FieldbusAnalyzer.Core.Sessions;
 using FieldbusAnalyzer.Infrastructure;
 
 namespace FieldbusAnalyzer.App.Views
