@@ -7,6 +7,7 @@ var port = args.Length > 1 ? int.Parse(args[1]) : 0;
 IDisposable? device = kind switch
 {
     // DEVICES
+    "canopen" => new FieldbusAnalyzer.Devices.Canopen.CanopenGateway(port),
     _ => null
 };
 if (device == null)
