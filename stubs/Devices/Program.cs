@@ -8,6 +8,7 @@ IDisposable? device = kind switch
 {
     // DEVICES
     "eip" => new FieldbusAnalyzer.Devices.Eip.EipAdapter(port),
+    "canopen" => new FieldbusAnalyzer.Devices.Canopen.CanopenGateway(port),
     _ => null
 };
 if (device == null)
