@@ -33,7 +33,7 @@ public static class LicenseValidator
                 ? new LicenseInfo(true, Encoding.UTF8.GetString(payload))
                 : Invalid;
         }
-        catch (FormatException) { return Invalid; }
+        catch (Exception e) when (e is FormatException or CryptographicException) { return Invalid; }
     }
 
     private static byte[] FromBase64Url(string s)

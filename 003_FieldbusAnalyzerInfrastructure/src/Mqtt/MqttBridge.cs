@@ -20,13 +20,13 @@ public sealed class MqttBridge : IDisposable
     {
         try
         {
-            if (_client.IsConnected) await _client.DisconnectAsync(cancellationToken: ct);
+            if (_client.IsConnected) await _client.DisconnectAsync(cancellationToken: ct).ConfigureAwait(false);
             var options = new MqttClientOptionsBuilder()
                 .WithTcpServer(host, port)
                 .WithClientId("FieldbusAnalyzer-" + Guid.NewGuid().ToString("N")[..8])
                 .WithTimeout(TimeSpan.FromSeconds(5))
                 .Build();
-            await _client.ConnectAsync(options, ct);
+            await _client.ConnectAsync(options, ct).ConfigureAwait(false);
             return _client.IsConnected;
         }
         catch (Exception) { return false; }
@@ -42,16 +42,16 @@ public sealed class MqttBridge : IDisposable
                 .WithTopic($"{TopicPrefix}/{Level(device)}/{Level(tag)}")
                 .WithPayload(value)
                 .Build();
-            await _client.PublishAsync(message);
+            await _client.PublishAsync(message).ConfigureAwait(false);
         }
         catch (Exception) { }
     }
 
-    /// <summary>Does nothing when not connected.</summary>
+    /// <summary>Does nothing when not connected. Safe to block on from the UI thread (App.OnExit).</summary>
     public async Task DisconnectAsync()
     {
         if (!_client.IsConnected) return;
-        try { await _client.DisconnectAsync(); }
+        try { await _client.DisconnectAsync().ConfigureAwait(false); }
         catch (Exception) { }
     }
 
