@@ -57,6 +57,10 @@ namespace FieldbusAnalyzer.App
                 LicenseLimits.IsPro = info.Valid;
                 LicenseLimits.CustomerId = info.CustomerId;
             }
+
+            // MQTT is a Pro feature; the bridge publishes each successful reading once connected.
+            if (Prefs.MqttEnabled && LicenseLimits.MqttAllowed)
+                _ = Mqtt.ConnectAsync(Prefs.MqttHost, Prefs.MqttPort);
         }
 
         /// <summary>

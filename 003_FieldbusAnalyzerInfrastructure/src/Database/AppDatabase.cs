@@ -78,13 +78,15 @@ public sealed class AppDatabase : IDisposable
         "(SELECT COUNT(*) FROM log_entries e WHERE e.session_id = s.id) FROM log_sessions s ORDER BY s.id DESC LIMIT $limit",
         r => new LogSession
         {
-            Id = r.GetInt64(0), Protocol = r.GetString(1), DeviceName = r.GetString(2), StartTime = r.GetInt64(3),
-            EndTime = r.IsDBNull(4) ? null : r.GetInt64(4),
+            Id = r.GetInt64(0), Protocol = r.GetString(1), DeviceName = r.GetString(2), StartTime = Local(r.GetInt64(3)),
+            EndTime = r.IsDBNull(4) ? null : Local(r.GetInt64(4)),
             Latitude = r.IsDBNull(5) ? null : r.GetDouble(5),
             Longitude = r.IsDBNull(6) ? null : r.GetDouble(6),
             EntryCount = r.GetInt32(7)
         },
         ("$limit", limit));
+
+    private static DateTime Local(long unixMs) => DateTimeOffset.FromUnixTimeMilliseconds(unixMs).LocalDateTime;
 
     /// <summary>Deletes the session and its entries.</summary>
     public void DeleteSession(long sessionId) => Execute(

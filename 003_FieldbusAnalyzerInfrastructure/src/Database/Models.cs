@@ -29,14 +29,14 @@ public class LogEntry
     public string? Message { get; set; }
 }
 
-/// <summary>A recording session with its entry count; times are UTC Unix milliseconds, EndTime null while recording.</summary>
+/// <summary>A recording session with its entry count; times are local, EndTime null while recording.</summary>
 public class LogSession
 {
     public long Id { get; set; }
     public string Protocol { get; set; } = "";
     public string DeviceName { get; set; } = "";
-    public long StartTime { get; set; }
-    public long? EndTime { get; set; }
+    public DateTime StartTime { get; set; }
+    public DateTime? EndTime { get; set; }
     public int EntryCount { get; set; }
     public double? Latitude { get; set; }
     public double? Longitude { get; set; }
