@@ -26,8 +26,8 @@ public class BACnetSlave : IDisposable
 
     public int  Port           { get; }
     public uint DeviceInstance { get; }
-    public string DeviceName   => $"FieldbusAnalyzer Slave {DeviceInstance}";
     public bool IsRunning      { get; private set; }
+    private string DeviceName  => $"FieldbusAnalyzer Slave {DeviceInstance}";
 
     public event Action<string>?              OnLog;
     public event Action<string, BACnetValue>? OnObjectWrite;
