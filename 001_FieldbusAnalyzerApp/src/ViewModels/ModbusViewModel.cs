@@ -438,8 +438,8 @@ public class ModbusViewModel : ProtocolViewModelBase
             UnitId = 1,
             Details = new List<ModbusDetail>
             {
-                new() { Name="Coil 0",        FunctionCode=ModbusFunctionCode.ReadCoils,                RegisterAddress=0,   DataType=ModbusDataType.Bool,    ArraySize=8,   WidgetType=WidgetType.Led },
-                new() { Name="DI 0",          FunctionCode=ModbusFunctionCode.ReadDiscreteInputs,        RegisterAddress=0,   DataType=ModbusDataType.Bool,    WidgetType=WidgetType.Led },
+                new() { Name="Coil 0",        FunctionCode=ModbusFunctionCode.ReadCoils,                RegisterAddress=0,   DataType=ModbusDataType.Bit,     ArraySize=8,   WidgetType=WidgetType.Led },
+                new() { Name="DI 0",          FunctionCode=ModbusFunctionCode.ReadDiscreteInputs,        RegisterAddress=0,   DataType=ModbusDataType.Bit,     WidgetType=WidgetType.Led },
                 new() { Name="INT16 @ 100",   FunctionCode=ModbusFunctionCode.ReadHoldingRegisters,      RegisterAddress=100, DataType=ModbusDataType.Int16,   ThresholdWarn=10000, ThresholdAlarm=20000 },
                 new() { Name="UINT16 @ 101",  FunctionCode=ModbusFunctionCode.ReadHoldingRegisters,      RegisterAddress=101, DataType=ModbusDataType.UInt16 },
                 new() { Name="INT32 @ 102",   FunctionCode=ModbusFunctionCode.ReadHoldingRegisters,      RegisterAddress=102, DataType=ModbusDataType.Int32 },

@@ -107,7 +107,7 @@ public class ModbusSlave
                 // The reply echoes the request's transaction id and unit id, and sends protocol id
                 // zero.
                 var transactionId = header[..2];
-                var resp = new byte[6 + response.Length];
+                var resp = new byte[7 + response.Length];
                 transactionId.CopyTo(resp, 0);
                 resp[2] = 0; resp[3] = 0;
                 // Example: a five-byte write echo gives a length field of 6.

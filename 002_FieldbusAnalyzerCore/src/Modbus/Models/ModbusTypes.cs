@@ -27,12 +27,13 @@ public enum ModbusFunctionCode
     ReadDeviceId = 0x2B_0E
 }
 
-public enum ModbusDataType { Bit, UInt16, Int16, UInt32, Int32, UInt64, Int64, Float32, Float64 }
+public enum ModbusDataType { Bit, UInt16, Int16, UInt32, Int32, UInt64, Int64, Float32, Float64, String, Raw }
 
 public static class ModbusDataTypeExtensions
 {
     /// <summary>
-    /// Number of 16-bit registers a value of this type takes up; Bit and the 16-bit types take one.
+    /// Number of 16-bit registers a value of this type takes up; Bit, the 16-bit types, String (two
+    /// characters per register) and Raw take one.
     /// </summary>
     public static int RegisterCount(this ModbusDataType dt) => dt switch
     {
