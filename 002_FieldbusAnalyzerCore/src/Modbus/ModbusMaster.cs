@@ -34,7 +34,10 @@ public static class ModbusMaster
         return await ReadAsync(link, detail);
     }
 
-    /// <summary>Sends the registers (or coil states) from ConvertToRegisters with the detail's code.</summary>
+    /// <summary>
+    /// Sends the registers (or coil states) from ConvertToRegisters with the detail's write code;
+    /// a detail that reads coils or holding registers is written with FC15 or FC16.
+    /// </summary>
     public static async Task<ModbusResult> WriteDetailAsync(ModbusDetail detail, ModbusStructure structure, List<int> values)
     {
         using var link = new Link(structure);
@@ -188,7 +191,13 @@ public static class ModbusMaster
     private static async Task<ModbusResult> WriteAsync(Link link, ModbusDetail detail, List<int> values)
     {
         if (values.Count == 0) return new ModbusResult.Error($"No value to write as {detail.DataType}");
-        var fc = detail.FunctionCode;
+        // A read code writes the same table: coils through FC15, holding registers through FC16.
+        var fc = detail.FunctionCode switch
+        {
+            ModbusFunctionCode.ReadCoils => ModbusFunctionCode.WriteMultipleCoils,
+            ModbusFunctionCode.ReadHoldingRegisters => ModbusFunctionCode.WriteMultipleRegisters,
+            var other => other
+        };
         var addr = detail.RegisterAddress;
         // A string fills its whole field, so a shorter text leaves no old characters behind.
         var regs = detail.DataType == ModbusDataType.String
@@ -281,7 +290,7 @@ public static class ModbusMaster
     {
         object v = d.DataType switch
         {
-            ModbusDataType.Int16 => (short)bits,
+            ModbusDataType.Int16 => (object)(short)bits,
             ModbusDataType.UInt16 => (ushort)bits,
             ModbusDataType.Int32 => (int)(uint)bits,
             ModbusDataType.UInt32 => (uint)bits,
