@@ -7,6 +7,7 @@ var port = args.Length > 1 ? int.Parse(args[1]) : 0;
 IDisposable? device = kind switch
 {
     // DEVICES
+    "s7" => new FieldbusAnalyzer.Devices.S7.S7Plc(port),
     _ => null
 };
 if (device == null)

@@ -47,13 +47,13 @@ namespace FieldbusAnalyzer.Core.Profinet.Models
                 case ProfinetDataType.Word:
                 case ProfinetDataType.Int:
                 case ProfinetDataType.UInt:
+                case ProfinetDataType.Date:
                     return 2;
                 case ProfinetDataType.DWord:
                 case ProfinetDataType.DInt:
                 case ProfinetDataType.UDInt:
                 case ProfinetDataType.Real:
                 case ProfinetDataType.Time:
-                case ProfinetDataType.Date:
                     return 4;
                 case ProfinetDataType.LWord:
                 case ProfinetDataType.LInt:
