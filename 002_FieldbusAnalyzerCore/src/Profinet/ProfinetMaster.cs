@@ -119,7 +119,7 @@ public static class ProfinetMaster
         for (var a = 0; a <= last; a++)
         {
             try { list.Add(new LiveListEntry(a, await UseAsync(device, a, ProbeTimeoutMs, (_, session) => session.Info).ConfigureAwait(false))); }
-            catch (Exception ex) when (ex is S7Exception) { }
+            catch (S7Exception) { }
             catch { break; }
             finally
             {
@@ -161,13 +161,13 @@ public static class ProfinetMaster
                 using var cts = new CancellationTokenSource(timeoutMs);
                 tcp.ConnectAsync(host, port, cts.Token).AsTask().GetAwaiter().GetResult();
             }
-            catch (Exception ex)
+            catch (OperationCanceledException)
             {
-                var e = ex is OperationCanceledException ? new TimeoutException($"Connect to {host}:{port} timed out after {timeoutMs} ms") : ex;
-                Trace(host, port, [], [], sw, Describe(e));
-                if (e == ex) throw;
-                throw e;
+                var timeout = new TimeoutException($"Connect to {host}:{port} timed out after {timeoutMs} ms");
+                Trace(host, port, [], [], sw, timeout.Message);
+                throw timeout;
             }
+            catch (Exception ex) { Trace(host, port, [], [], sw, Describe(ex)); throw; }
             var s = tcp.GetStream();
             s.ReadTimeout = s.WriteTimeout = timeoutMs;
             var tsap = (byte)(rack * 32 + slot);
