@@ -9,6 +9,7 @@ IDisposable? device = kind switch
     // DEVICES
     "eip" => new FieldbusAnalyzer.Devices.Eip.EipAdapter(port),
     "canopen" => new FieldbusAnalyzer.Devices.Canopen.CanopenGateway(port),
+    "s7" => new FieldbusAnalyzer.Devices.S7.S7Plc(port),
     _ => null
 };
 if (device == null)
