@@ -23,8 +23,6 @@ public record OpcUaNode
     public double Scale    { get; set; } = 1.0;
     public double Offset   { get; set; } = 0.0;
     public string Unit     { get; set; } = "";
-    public double GaugeMin { get; set; } = 0;
-    public double GaugeMax { get; set; } = 100;
     public double? ThresholdWarn  { get; set; }
     public double? ThresholdAlarm { get; set; }
     public bool   AlarmOnChange   { get; set; }
