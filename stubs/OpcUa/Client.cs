@@ -1,24 +1,17 @@
 // Stand-in for the OPC UA .NET SDK client (Opc.Ua.Client), which no registry here serves:
 // endpoint selection and a session that reads, writes and browses a server over the stand-in's
-// own TCP protocol (see Wire.cs). With no server listening, both fail as a refused connection does.
+// own TCP protocol (Wire.cs). With no server listening, both fail as a refused connection does.
 namespace Opc.Ua.Client;
 
 public static class CoreClientUtils
 {
-    /// <summary>
-    /// Asks the server at discoveryUrl for its endpoint (host taken from discoveryUrl, as the SDK
-    /// does). The stand-in offers security mode None only, so useSecurity has no effect.
-    /// </summary>
+    // The server's endpoint, with the host of discoveryUrl as in the SDK; security is None only.
     public static EndpointDescription SelectEndpoint(string discoveryUrl, bool useSecurity, int operationTimeout)
     {
         using var channel = Channel.OpenAsync(discoveryUrl, operationTimeout).GetAwaiter().GetResult();
         var endpoint = new EndpointDescription();
         channel.Call(Service.GetEndpoints, _ => { }, r =>
-        {
-            endpoint.EndpointUrl = r.ReadString();
-            endpoint.SecurityMode = (MessageSecurityMode)r.ReadByte();
-            endpoint.SecurityPolicyUri = r.ReadString();
-        });
+            (endpoint.EndpointUrl, endpoint.SecurityMode) = (r.ReadString(), (MessageSecurityMode)r.ReadByte()));
         endpoint.EndpointUrl = new UriBuilder(endpoint.EndpointUrl) { Host = new Uri(discoveryUrl).Host }.Uri.ToString();
         return endpoint;
     }
@@ -27,10 +20,8 @@ public static class CoreClientUtils
 public sealed class Session : IDisposable
 {
     private readonly Channel _channel;
-
     private Session(Channel channel) => _channel = channel;
 
-    /// <summary>True until Close, Dispose or a failed request.</summary>
     public bool Connected => _channel.Connected;
 
     public static async Task<Session> Create(ApplicationConfiguration configuration, ConfiguredEndpoint endpoint,
@@ -52,8 +43,7 @@ public sealed class Session : IDisposable
             for (int i = r.ReadInt32(); i > 0; i--)
                 values.Add(new DataValue { StatusCode = r.ReadUInt32(), Value = Wire.ReadValue(r) });
         });
-        results = values;
-        diagnosticInfos = [];
+        (results, diagnosticInfos) = (values, []);
     }
 
     public void Write(RequestHeader? requestHeader, WriteValueCollection nodesToWrite,
@@ -70,23 +60,16 @@ public sealed class Session : IDisposable
                 Wire.WriteValue(w, n.Value.Value);
             }
         }, r => { for (int i = r.ReadInt32(); i > 0; i--) codes.Add(r.ReadUInt32()); });
-        results = codes;
-        diagnosticInfos = [];
+        (results, diagnosticInfos) = (codes, []);
     }
 
-    /// <summary>
-    /// Forward hierarchical references of one node whose target's class is in nodeClassMask (0 = all).
-    /// The stand-in knows hierarchical references only, so referenceTypeId and includeSubtypes are not
-    /// sent; there is no paging (continuationPoint is null). An unknown node throws.
-    /// </summary>
+    // Forward hierarchical references only (the stand-in has no others), no paging; unknown node throws.
     public void Browse(RequestHeader? requestHeader, ViewDescription? view, NodeId nodeToBrowse,
         uint maxResultsToReturn, BrowseDirection browseDirection, NodeId referenceTypeId, bool includeSubtypes,
         uint nodeClassMask, out byte[]? continuationPoint, out ReferenceDescriptionCollection references)
     {
-        if (browseDirection != BrowseDirection.Forward)
-            throw new NotSupportedException("The stand-in browses forward only.");
         var refs = new ReferenceDescriptionCollection();
-        StatusCode status = StatusCodes.Good;
+        StatusCode status = default;
         _channel.Call(Service.Browse, w => { w.Write(nodeToBrowse.ToString()); w.Write(nodeClassMask); }, r =>
         {
             status = r.ReadUInt32();
@@ -99,8 +82,7 @@ public sealed class Session : IDisposable
                 });
         });
         if (StatusCode.IsBad(status)) throw new InvalidOperationException($"Browse {nodeToBrowse}: {status}");
-        continuationPoint = null;
-        references = refs;
+        (continuationPoint, references) = (null, refs);
     }
 
     public void Close() => _channel.Dispose();

@@ -1,7 +1,6 @@
 // Stand-in for the OPC UA .NET SDK (Opc.Ua), which no registry here serves: the node states a
-// server's node manager builds its address space from. A node made with a parent is that
-// parent's child (a hierarchical reference, as HasComponent is in the SDK); other hierarchical
-// references are added with AddReference.
+// node manager builds its address space from. A node made with a parent is that parent's child
+// (as HasComponent in the SDK); other (hierarchical) references come from AddReference.
 namespace Opc.Ua;
 
 public interface ISystemContext;
@@ -26,7 +25,7 @@ public abstract class NodeState(NodeState? parent, NodeClass nodeClass)
 
     public NodeState? Parent { get; } = parent;
     public NodeClass NodeClass { get; } = nodeClass;
-    public NodeId NodeId { get; private set; } = ObjectIds.ObjectsFolder;
+    public NodeId NodeId { get; private set; } = null!;
     public QualifiedName BrowseName { get; private set; } = new("");
     public LocalizedText DisplayName { get; private set; } = new("");
 
@@ -46,7 +45,7 @@ public sealed class NodeStateCollection : List<NodeState>;
 
 public class FolderState(NodeState? parent) : NodeState(parent, NodeClass.Object);
 
-/// <summary>Called before a written value is stored; a bad result refuses the write.</summary>
+// Called before a written value is stored; a bad result refuses the write.
 public delegate ServiceResult NodeValueEventHandler(ISystemContext context, NodeState node, NumericRange indexRange,
     QualifiedName dataEncoding, ref object value, ref StatusCode statusCode, ref DateTime timestamp);
 

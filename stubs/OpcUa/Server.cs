@@ -1,17 +1,14 @@
-// Stand-in for the OPC UA .NET SDK server (Opc.Ua.Server), which no registry here serves: a
-// server that listens on the port of its first base address (bound to loopback), builds its
-// address space from its node managers, and answers the stand-in protocol's GetEndpoints, Read
-// (Value attribute), Write (through the variable's OnWriteValue, then stored) and Browse.
+// Stand-in for the OPC UA .NET SDK server (Opc.Ua.Server), which no registry here serves: builds
+// the address space from its node managers, listens on loopback at its first base address's port
+// and answers the stand-in protocol (Wire.cs): GetEndpoints, Read and Write of the Value attribute
+// (writes go through the variable's OnWriteValue, then are stored) and Browse.
 using System.Net;
 using System.Net.Sockets;
 
 namespace Opc.Ua.Server;
 
-public interface IServerInternal
-{
-    /// <summary>Index 0 is the OPC UA namespace, 1 the server's application URI.</summary>
-    IList<string> NamespaceUris { get; }
-}
+// NamespaceUris: 0 is the OPC UA namespace, 1 the server's application URI.
+public interface IServerInternal { IList<string> NamespaceUris { get; } }
 
 public sealed class ServerProperties
 {
@@ -42,7 +39,7 @@ public class CustomNodeManager2
 
     protected virtual void AddPredefinedNode(ISystemContext context, NodeState node) => Nodes.Add(node);
 
-    /// <summary>Adds its nodes; references for nodes of other managers go into externalReferences.</summary>
+    // References to add to other managers' nodes go into externalReferences.
     public virtual void CreateAddressSpace(IDictionary<NodeId, IList<IReference>> externalReferences)
     {
         lock (Lock)
@@ -52,7 +49,7 @@ public class CustomNodeManager2
     private sealed class Context : ISystemContext;
 }
 
-/// <summary>Namespace 0: the Objects folder that servers hang their nodes under.</summary>
+// Namespace 0: the Objects folder.
 internal sealed class CoreNodeManager(IServerInternal server, ApplicationConfiguration configuration)
     : CustomNodeManager2(server, configuration, StandardServer.OpcUaNamespace)
 {
@@ -83,11 +80,8 @@ public class MasterNodeManager
     // The node lists do not change after Startup, so lookups need no lock; values do.
     private NodeState? Find(NodeId id, out CustomNodeManager2 owner)
     {
-        foreach (var m in _managers)
-            foreach (var n in m.Nodes)
-                if (n.NodeId.Equals(id)) { owner = m; return n; }
-        owner = _managers[0];
-        return null;
+        owner = _managers.FirstOrDefault(m => m.NamespaceIndex == id.NamespaceIndex) ?? _managers[0];
+        return owner.Nodes.FirstOrDefault(n => n.NodeId.Equals(id));
     }
 
     internal DataValue Read(NodeId id, uint attributeId)
@@ -116,24 +110,24 @@ public class MasterNodeManager
         }
     }
 
-    /// <summary>Children: targets of forward references, then nodes made with this parent.</summary>
-    internal StatusCode Browse(NodeId id, uint nodeClassMask, List<NodeState> children)
+    // Targets of forward references, then nodes made with this parent; null for an unknown node.
+    internal List<NodeState>? Browse(NodeId id, uint nodeClassMask)
     {
         var node = Find(id, out _);
-        if (node == null) return StatusCodes.BadNodeIdUnknown;
-        children.AddRange(node.References.Where(r => !r.IsInverse).Select(r => Find(r.TargetId.Local, out _))
+        return node?.References.Where(r => !r.IsInverse).Select(r => Find(r.TargetId.Local, out _))
             .Concat(_managers.SelectMany(m => m.Nodes).Where(n => n.Parent == node))
             .OfType<NodeState>()
-            .Where(n => nodeClassMask == 0 || (nodeClassMask & (uint)n.NodeClass) != 0));
-        return StatusCodes.Good;
+            .Where(n => nodeClassMask == 0 || (nodeClassMask & (uint)n.NodeClass) != 0).ToList();
     }
 }
 
-public class StandardServer
+public class StandardServer : IServerInternal
 {
     internal const string OpcUaNamespace = "http://opcfoundation.org/UA/";
 
     private readonly List<TcpClient> _clients = [];
+    private List<string> _namespaceUris = [];
+    IList<string> IServerInternal.NamespaceUris => _namespaceUris;
     private TcpListener? _listener;
 
     protected virtual MasterNodeManager CreateMasterNodeManager(IServerInternal server, ApplicationConfiguration configuration) =>
@@ -141,11 +135,12 @@ public class StandardServer
 
     protected virtual ServerProperties LoadServerProperties() => new();
 
-    /// <summary>Builds the address space and listens; a port in use throws.</summary>
+    // A port in use throws.
     public void Start(ApplicationConfiguration configuration)
     {
         var baseAddress = configuration.ServerConfiguration!.BaseAddresses[0];
-        var master = CreateMasterNodeManager(new ServerInternal([OpcUaNamespace, configuration.ApplicationUri]), configuration);
+        _namespaceUris = [OpcUaNamespace, configuration.ApplicationUri];
+        var master = CreateMasterNodeManager(this, configuration);
         master.Startup();
         var listener = new TcpListener(IPAddress.Loopback, Wire.Address(baseAddress).Port);
         listener.Start();
@@ -171,8 +166,7 @@ public class StandardServer
                 new Thread(() => Serve(client, master, baseAddress)) { IsBackground = true }.Start();
             }
         }
-        catch (SocketException) { }      // listener stopped
-        catch (ObjectDisposedException) { }
+        catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { }  // stopped
     }
 
     private void Serve(TcpClient client, MasterNodeManager master, string baseAddress)
@@ -182,7 +176,7 @@ public class StandardServer
             var stream = client.GetStream();
             var r = new BinaryReader(stream);
             var w = new BinaryWriter(new BufferedStream(stream));
-            while (true)
+            for (int n; ;)
             {
                 int service = stream.ReadByte();
                 if (service < 0) return;
@@ -191,25 +185,31 @@ public class StandardServer
                     case Service.GetEndpoints:
                         w.Write(baseAddress);
                         w.Write((byte)MessageSecurityMode.None);
-                        w.Write("http://opcfoundation.org/UA/SecurityPolicy#None");
                         break;
                     case Service.Read:
-                        var reads = Enumerable.Range(0, r.ReadInt32())
-                            .Select(_ => master.Read(NodeId.Parse(r.ReadString()), r.ReadUInt32())).ToList();
-                        w.Write(reads.Count);
-                        foreach (var dv in reads) { w.Write(dv.StatusCode.Code); Wire.WriteValue(w, dv.Value); }
+                        w.Write(n = r.ReadInt32());
+                        for (; n > 0; n--)
+                        {
+                            var dv = master.Read(NodeId.Parse(r.ReadString()), r.ReadUInt32());
+                            w.Write(dv.StatusCode.Code);
+                            Wire.WriteValue(w, dv.Value);
+                        }
                         break;
                     case Service.Write:
-                        var writes = Enumerable.Range(0, r.ReadInt32())
-                            .Select(_ => master.Write(NodeId.Parse(r.ReadString()), r.ReadUInt32(), Wire.ReadValue(r))).ToList();
-                        w.Write(writes.Count);
-                        foreach (var code in writes) w.Write(code.Code);
+                        w.Write(n = r.ReadInt32());
+                        for (; n > 0; n--)
+                            w.Write(master.Write(NodeId.Parse(r.ReadString()), r.ReadUInt32(), Wire.ReadValue(r)).Code);
                         break;
                     case Service.Browse:
-                        var children = new List<NodeState>();
-                        w.Write(master.Browse(NodeId.Parse(r.ReadString()), r.ReadUInt32(), children).Code);
-                        w.Write(children.Count);
-                        foreach (var n in children) { w.Write(n.NodeId.ToString()); w.Write(n.DisplayName.Text); w.Write((int)n.NodeClass); }
+                        var children = master.Browse(NodeId.Parse(r.ReadString()), r.ReadUInt32());
+                        w.Write(children == null ? StatusCodes.BadNodeIdUnknown : StatusCodes.Good);
+                        w.Write(children?.Count ?? 0);
+                        foreach (var c in children ?? [])
+                        {
+                            w.Write(c.NodeId.ToString());
+                            w.Write(c.DisplayName.Text);
+                            w.Write((int)c.NodeClass);
+                        }
                         break;
                     default:
                         return;
@@ -223,10 +223,5 @@ public class StandardServer
             lock (_clients) _clients.Remove(client);
             client.Dispose();
         }
-    }
-
-    private sealed class ServerInternal(List<string> namespaceUris) : IServerInternal
-    {
-        public IList<string> NamespaceUris { get; } = namespaceUris;
     }
 }

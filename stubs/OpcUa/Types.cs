@@ -4,8 +4,8 @@ using System.Globalization;
 
 namespace Opc.Ua;
 
-/// <summary>Numeric ("ns=0;i=2256") or string ("ns=2;s=Name") node id; ns=0 is left out of ToString.</summary>
-public sealed class NodeId : IEquatable<NodeId>
+// Numeric ("ns=0;i=2256") or string ("ns=2;s=Name") node id; ToString leaves out ns=0.
+public sealed class NodeId
 {
     public ushort NamespaceIndex { get; }
     public object Identifier { get; }
@@ -31,13 +31,12 @@ public sealed class NodeId : IEquatable<NodeId>
 
     public override string ToString() =>
         (NamespaceIndex == 0 ? "" : $"ns={NamespaceIndex};") + (Identifier is uint ? "i=" : "s=") + Identifier;
-    public bool Equals(NodeId? other) =>
-        other is not null && NamespaceIndex == other.NamespaceIndex && Identifier.Equals(other.Identifier);
-    public override bool Equals(object? obj) => Equals(obj as NodeId);
+    public override bool Equals(object? obj) =>
+        obj is NodeId o && NamespaceIndex == o.NamespaceIndex && Identifier.Equals(o.Identifier);
     public override int GetHashCode() => HashCode.Combine(NamespaceIndex, Identifier);
 }
 
-/// <summary>A node id that may live on another server; the stand-in resolves local ids only.</summary>
+// The stand-in resolves local ids only.
 public sealed class ExpandedNodeId(NodeId nodeId, string? namespaceUri)
 {
     internal NodeId Local { get; } = nodeId;
@@ -65,7 +64,7 @@ public readonly struct StatusCode(uint code)
     }
 }
 
-/// <summary>The codes of Part 6 (StatusCode.csv) that the stand-in returns.</summary>
+// The codes (OPC UA Part 6) that the stand-in returns.
 public static class StatusCodes
 {
     public const uint Good                  = 0;
@@ -90,25 +89,20 @@ public class DataValue
     public StatusCode StatusCode { get; set; }
 }
 
-/// <summary>Array ranges are not supported; handlers get the default (whole value).</summary>
+// Array ranges are not supported: handlers get the default (whole value).
 public struct NumericRange;
 
 public static class ObjectIds { public static readonly NodeId ObjectsFolder = new(85u); }
 
 public static class ReferenceTypeIds
 {
-    public static readonly NodeId HierarchicalReferences = new(33u);
-    public static readonly NodeId Organizes = new(35u);
+    public static readonly NodeId HierarchicalReferences = new(33u), Organizes = new(35u);
 }
 
 public static class DataTypeIds
 {
-    public static readonly NodeId Boolean = new(1u);
-    public static readonly NodeId Int16   = new(4u);
-    public static readonly NodeId Int32   = new(6u);
-    public static readonly NodeId Float   = new(10u);
-    public static readonly NodeId Double  = new(11u);
-    public static readonly NodeId String  = new(12u);
+    public static readonly NodeId Boolean = new(1u), Int16 = new(4u), Int32 = new(6u), Float = new(10u),
+                                  Double = new(11u), String = new(12u);
 }
 
 public static class Attributes { public const uint Value = 13; }
@@ -127,34 +121,29 @@ public sealed class ViewDescription;
 public sealed class DiagnosticInfo;
 public sealed class DiagnosticInfoCollection : List<DiagnosticInfo>;
 
-public sealed class ReadValueId
-{
-    public NodeId NodeId { get; set; } = ObjectIds.ObjectsFolder;
-    public uint AttributeId { get; set; }
-}
+public sealed class ReadValueId { public NodeId NodeId { get; set; } = null!; public uint AttributeId { get; set; } }
 public sealed class ReadValueIdCollection(IEnumerable<ReadValueId> items) : List<ReadValueId>(items);
 public sealed class DataValueCollection : List<DataValue>;
 
 public sealed class WriteValue
 {
-    public NodeId NodeId { get; set; } = ObjectIds.ObjectsFolder;
+    public NodeId NodeId { get; set; } = null!;
     public uint AttributeId { get; set; }
-    public DataValue Value { get; set; } = new();
+    public DataValue Value { get; set; } = null!;
 }
 public sealed class WriteValueCollection : List<WriteValue>;
 public sealed class StatusCodeCollection : List<StatusCode>;
 
 public sealed class ReferenceDescription
 {
-    public ExpandedNodeId NodeId { get; set; } = new(ObjectIds.ObjectsFolder, null);
-    public LocalizedText DisplayName { get; set; } = new("");
+    public ExpandedNodeId NodeId { get; set; } = null!;
+    public LocalizedText DisplayName { get; set; } = null!;
     public NodeClass NodeClass { get; set; }
 }
 public sealed class ReferenceDescriptionCollection : List<ReferenceDescription>;
 
-// ── Configuration ──────────────────────────────────────────────────────────────────
-// Certificates and security policies are accepted and kept but not applied: the stand-in's
-// transport has no security (MessageSecurityMode None).
+// Configuration. Certificates and security settings are kept, not applied: the stand-in's
+// transport has no security.
 
 public sealed class ApplicationConfiguration
 {
@@ -199,20 +188,11 @@ public sealed class ServerConfiguration
     public int MaxSubscriptionCount { get; set; }
 }
 
-public sealed class ServerSecurityPolicy
-{
-    public MessageSecurityMode SecurityMode { get; set; }
-    public string SecurityPolicyUri { get; set; } = "";
-}
+public sealed class ServerSecurityPolicy { public MessageSecurityMode SecurityMode { get; set; } public string SecurityPolicyUri { get; set; } = ""; }
 
 public sealed class UserTokenPolicy(UserTokenType tokenType) { public UserTokenType TokenType { get; } = tokenType; }
 
-public sealed class EndpointDescription
-{
-    public string EndpointUrl { get; set; } = "";
-    public MessageSecurityMode SecurityMode { get; set; }
-    public string SecurityPolicyUri { get; set; } = "";
-}
+public sealed class EndpointDescription { public string EndpointUrl { get; set; } = ""; public MessageSecurityMode SecurityMode { get; set; } }
 
 public sealed class EndpointConfiguration
 {
@@ -223,21 +203,17 @@ public sealed class EndpointConfiguration
 
 public sealed class ConfiguredEndpointCollection;
 
-public sealed class ConfiguredEndpoint
+public sealed class ConfiguredEndpoint(ConfiguredEndpointCollection? collection, EndpointDescription description,
+                                       EndpointConfiguration configuration)
 {
-    public ConfiguredEndpoint(ConfiguredEndpointCollection? collection, EndpointDescription description,
-                              EndpointConfiguration? configuration)
-    {
-        Description = description;
-        Configuration = configuration ?? new() { OperationTimeout = 120_000 };
-    }
-    public EndpointDescription Description { get; }
-    public EndpointConfiguration Configuration { get; }
+    public ConfiguredEndpointCollection? Collection { get; } = collection;
+    public EndpointDescription Description { get; } = description;
+    public EndpointConfiguration Configuration { get; } = configuration;
 }
 
 public interface IUserIdentity;
 
-/// <summary>Anonymous, or user name and password: not sent, the stand-in's server takes anyone.</summary>
+// Not sent: the stand-in's server takes anyone.
 public sealed class UserIdentity : IUserIdentity
 {
     public UserIdentity() { }

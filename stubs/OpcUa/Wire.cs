@@ -1,7 +1,8 @@
 // Stand-in for the OPC UA SDK's opc.tcp transport. This is NOT the OPC UA binary encoding: it is
 // a small request/response protocol of this stand-in over TCP. A request is one Service byte and
-// its arguments, written with BinaryWriter (node ids as their text form, values as a TypeCode
-// byte and their invariant text); the server answers each request in turn on the same connection.
+// its arguments, written with BinaryWriter (node ids as their text form, values, which are of the
+// primitive types, as a TypeCode byte and their invariant text); the server answers each request
+// in turn on the same connection.
 using System.Globalization;
 using System.Net.Sockets;
 
@@ -24,7 +25,7 @@ internal static class Wire
         return code == TypeCode.Empty ? null : Convert.ChangeType(r.ReadString(), code, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Host and port of an opc.tcp URL (4840 when none is given).</summary>
+    // 4840 when the URL has no port.
     public static (string Host, int Port) Address(string url)
     {
         var uri = new Uri(url);
@@ -33,7 +34,7 @@ internal static class Wire
     }
 }
 
-/// <summary>The client end of a connection: one request at a time, each within the timeout.</summary>
+// The client end: one request at a time, each within the timeout.
 internal sealed class Channel : IDisposable
 {
     private readonly TcpClient _tcp;
@@ -52,7 +53,6 @@ internal sealed class Channel : IDisposable
 
     public bool Connected => !_broken && _tcp.Connected;
 
-    /// <summary>Connects to the URL's host and port; a refused or timed-out connection throws.</summary>
     public static async Task<Channel> OpenAsync(string url, int timeoutMs)
     {
         var (host, port) = Wire.Address(url);
