@@ -1,4 +1,5 @@
 using System.Windows;
+using FieldbusAnalyzer.App.ViewModels;
 using FieldbusAnalyzer.Core.Modbus;
 
 namespace FieldbusAnalyzer.App
@@ -10,6 +11,16 @@ namespace FieldbusAnalyzer.App
             // MainWindow is opened through StartupUri after OnStartup returns, so Database and
             // Prefs are already set.
             InitializeComponent();
+
+            // Each protocol view binds its own view model; SettingsView binds App.Prefs in XAML.
+            var modbus = new ModbusViewModel();
+            App.ModbusVm = modbus;
+            ModbusTab.DataContext   = modbus;
+            BACnetTab.DataContext   = new BACnetViewModel();
+            CanopenTab.DataContext  = new CanopenViewModel();
+            EipTab.DataContext      = new EipViewModel();
+            OpcUaTab.DataContext    = new OpcUaViewModel();
+            ProfinetTab.DataContext = new ProfinetViewModel();
         }
     }
 }
