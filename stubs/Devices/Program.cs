@@ -17,7 +17,7 @@ if (device == null)
     Console.Error.WriteLine("usage: FieldbusAnalyzer.Devices <canopen|eip|s7> <port>");
     return 1;
 }
-Console.WriteLine($"{kind} stand-in listening on 127.0.0.1:{port}; press Enter to stop");
+Console.WriteLine($"{kind} stand-in listening on 127.0.0.1:{((dynamic)device).Port}; press Enter to stop");
 Console.ReadLine();
 device.Dispose();
 return 0;

@@ -27,6 +27,7 @@ public class ModbusTagRow : Mvvm.ObservableBase
             // An unchanged value adds no history point, so repeating the same reading leaves the
             // chart as it is.
             if (!changed) return;
+            OnPropertyChanged(nameof(IsLedOn));
 
             // Only the text before the first space is parsed, with a leading check mark removed,
             // so a value followed by a unit still counts as numeric.
