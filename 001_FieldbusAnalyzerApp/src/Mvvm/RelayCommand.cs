@@ -11,27 +11,10 @@ public class RelayCommand(Action execute) : ICommand
 }
 
 /// <summary>Runs an async action; the command is disabled while it runs.</summary>
-public class AsyncRelayCommand(Func<Task> execute) : ICommand
-{
-    private bool _running;
-    public event EventHandler? CanExecuteChanged;
-    public bool CanExecute(object? parameter) => !_running;
-
-    public async void Execute(object? parameter)
-    {
-        _running = true;
-        CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-        try { await execute(); }
-        finally
-        {
-            _running = false;
-            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-        }
-    }
-}
+public class AsyncRelayCommand(Func<Task> execute) : AsyncRelayCommand<object>(_ => execute());
 
 /// <summary>
-/// Async command with a parameter; a XAML CommandParameter given as text ("1") is converted to T.
+/// Async command with a parameter, disabled while it runs; a XAML CommandParameter given as text ("1") is converted to T.
 /// </summary>
 public class AsyncRelayCommand<T>(Func<T?, Task> execute) : ICommand
 {

@@ -25,10 +25,7 @@ public class EipMasterTests : IDisposable
     [Fact]
     public async Task ReadAll_DemoTags_ScaledAndPerTagPort()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int deadPort = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        int deadPort = FreePort.Tcp();
 
         var identity = new EipTag { CipPath = "1.1", ServiceCode = EipServiceCode.GetAttributeAll, DataType = EipDataType.Text };
         var word = new EipTag { CipPath = "4.1.3", DataType = EipDataType.Int };

@@ -11,10 +11,7 @@ public class MqttBridgeTests
     [Fact]
     public async Task PublishValue_ReachesBrokerOnDeviceTagTopic()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = FreePort.Tcp();
 
         using var server = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
             .WithDefaultEndpoint().WithDefaultEndpointPort(port)

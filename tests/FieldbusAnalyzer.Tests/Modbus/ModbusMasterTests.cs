@@ -76,10 +76,7 @@ public class ModbusMasterTests
     [Fact]
     public async Task RefusedConnectionIsAnErrorResult()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort.Tcp();
         var s = At(port, new ModbusDetail(), new ModbusDetail { FunctionCode = WriteSingleCoil });
 
         var results = await ModbusMaster.ReadAllAsync(s);

@@ -9,11 +9,7 @@ public class ModbusSlaveTests
     /// <summary>A slave on a port that was free a moment ago (it listens on every address).</summary>
     internal static ModbusSlave StartSlave()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var slave = new ModbusSlave(port, 1);
+        var slave = new ModbusSlave(FreePort.Tcp(), 1);
         slave.Start();
         return slave;
     }

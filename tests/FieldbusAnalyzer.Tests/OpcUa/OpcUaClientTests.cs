@@ -7,22 +7,13 @@ namespace FieldbusAnalyzer.Tests.OpcUa;
 
 public class OpcUaClientTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static OpcUaDevice Device(int port, params OpcUaNode[] nodes) =>
         new() { ServerUrl = $"opc.tcp://localhost:{port}", Nodes = nodes.ToList() };
 
     [Fact]
     public async Task ReadsWritesAndBrowsesARunningSlave()
     {
-        int port = FreePort();
+        int port = FreePort.Tcp();
         using var slave = new OpcUaSlave(port);
         var written = new List<(string Name, object Value)>();
         slave.OnNodeWrite += (name, value) => written.Add((name, value));
@@ -60,7 +51,7 @@ public class OpcUaClientTests
     public async Task WithNoServerEveryCallReturnsItsError()
     {
         var node = new OpcUaNode { NodeId = "ns=2;s=Int32_0", DataType = OpcUaDataType.Int32 };
-        var device = Device(FreePort(), node);
+        var device = Device(FreePort.Tcp(), node);
 
         Assert.IsType<OpcUaResult.Error>((await OpcUaClient.ReadAllAsync(device))[node.Id]);
         Assert.IsType<OpcUaResult.Error>(await OpcUaClient.WriteNodeAsync(node, device, "1"));
