@@ -299,10 +299,8 @@ public static class ModbusMaster
             ModbusDataType.Float32 => (double)BitConverter.UInt32BitsToSingle((uint)bits),
             _ => BitConverter.UInt64BitsToDouble(bits)
         };
-        var text = v is not double && d.Scale == 1 && d.Offset == 0
-            ? Convert.ToString(v, Inv)!
-            : (Convert.ToDouble(v, Inv) * d.Scale + d.Offset).ToString("G6", Inv);
-        return string.IsNullOrEmpty(d.Unit) ? text : $"{text} {d.Unit}";
+        return ValueDisplay.Format(Convert.ToDouble(v, Inv), v is double ? null : Convert.ToString(v, Inv),
+            d.Scale, d.Offset, d.Unit);
     }
 
     /// <summary>Function byte followed by 16-bit words, high byte first.</summary>

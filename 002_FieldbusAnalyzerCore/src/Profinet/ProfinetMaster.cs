@@ -346,10 +346,8 @@ public static class ProfinetMaster
             DT.LReal => BinaryPrimitives.ReadDoubleBigEndian(b),
             _ => b[0]
         };
-        var text = m.Scale == 1 && m.Offset == 0
-            ? v.ToString(CultureInfo.InvariantCulture)
-            : (v.ToDouble(CultureInfo.InvariantCulture) * m.Scale + m.Offset).ToString("G6", CultureInfo.InvariantCulture);
-        return m.Unit.Length > 0 ? $"{text} {m.Unit}" : text;
+        return ValueDisplay.Format(v.ToDouble(CultureInfo.InvariantCulture), v.ToString(CultureInfo.InvariantCulture),
+            m.Scale, m.Offset, m.Unit);
     }
 
     private static byte[] Encode(ProfinetModule m, string text)
