@@ -87,9 +87,8 @@ public static class ProtocolTracer
 
     public static IReadOnlyList<TraceFrame> Frames
     {
-        // Wraps the live list rather than copying it, so later Record and Clear calls show
-        // through.
-        get { lock (_lock) return _frames.AsReadOnly(); }
+        // A copy taken under the lock, so callers can loop over it while other threads Record.
+        get { lock (_lock) return _frames.ToArray(); }
     }
 
     public static event Action? FrameAdded;

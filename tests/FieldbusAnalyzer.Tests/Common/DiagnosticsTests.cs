@@ -50,4 +50,20 @@ public class DiagnosticsTests
         }
         finally { ProtocolTracer.Enabled = before; }
     }
+
+    [Fact]
+    public void ProtocolTracer_FramesIsACopy_ThatLaterRecordsLeaveAlone()
+    {
+        var before = ProtocolTracer.Enabled;
+        try
+        {
+            ProtocolTracer.Enabled = true;
+            ProtocolTracer.Clear();
+            ProtocolTracer.Record(Frame(1, protocol: "CopyTest"));
+            var taken = ProtocolTracer.Frames;
+            ProtocolTracer.Record(Frame(2, protocol: "CopyTest"));
+            Assert.Single(taken);
+        }
+        finally { ProtocolTracer.Enabled = before; }
+    }
 }
