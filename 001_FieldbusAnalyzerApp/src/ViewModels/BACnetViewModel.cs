@@ -471,7 +471,6 @@ public class BACnetViewModel : ProtocolViewModelBase
 
     private void WriteLogEntries(Dictionary<string, BACnetResult> results)
     {
-        if (!IsRecording) return;
         // Each row is recorded with its current DisplayValue, so under the on-change filter an
         // unchanged row logs its previous text again. This must run after UpdateRows.
         foreach (var row in ObjectRows)

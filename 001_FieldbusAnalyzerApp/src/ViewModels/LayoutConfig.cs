@@ -31,7 +31,7 @@ public class ModbusTagRow : Mvvm.ObservableBase
 
             // Only the text before the first space is parsed, with a leading check mark removed,
             // so a value followed by a unit still counts as numeric.
-            string raw = value.Split(' ')[0].TrimStart('✓').Trim();
+            string raw = value.TrimStart('✓').Trim().Split(' ')[0];
 
             if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out double val))
             {

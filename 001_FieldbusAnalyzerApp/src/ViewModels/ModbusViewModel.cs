@@ -236,7 +236,6 @@ public class ModbusViewModel : ProtocolViewModelBase
 
     private void WriteLogEntries(Dictionary<string, ModbusResult> results)
     {
-        if (!IsRecording) return;
         foreach (var row in TagRows)
         {
             // Only rows that got a result in this read are logged. Their value is the one
@@ -551,10 +550,12 @@ public class ModbusViewModel : ProtocolViewModelBase
 
         if (WriteConfirm && result is ModbusResult.Success)
         {
-            // The read-back uses the read function matching the written table. Coil writes read
-            // coils, and every other write reads holding registers at the same address and size.
+            // The read-back uses the read function matching the written table. Coil writes and
+            // Read Coils rows read coils, and every other write reads holding registers at the
+            // same address and size.
             var readFc = row.Detail.FunctionCode switch
             {
+                ModbusFunctionCode.ReadCoils or
                 ModbusFunctionCode.WriteSingleCoil or
                 ModbusFunctionCode.WriteMultipleCoils      => ModbusFunctionCode.ReadCoils,
                 _                                          => ModbusFunctionCode.ReadHoldingRegisters

@@ -330,7 +330,7 @@ public abstract class ProtocolViewModelBase : ObservableBase
                 // WARN fires again.
                 _activeAlarmKeys.Remove(warnKey);
                 FireAlarm(deviceId, itemName, "ALARM", displayValue,
-                    $"Alarm threshold ≥ {thresholdAlarm}: {displayValue} {unit}".TrimEnd());
+                    $"Alarm threshold ≥ {thresholdAlarm}: {displayValue}");
             }
         }
         else if (thresholdWarn.HasValue && num >= thresholdWarn.Value)
@@ -339,7 +339,7 @@ public abstract class ProtocolViewModelBase : ObservableBase
             // both limits, so a later climb does not re-fire ALARM in between.
             if (_activeAlarmKeys.Add(warnKey))
                 FireAlarm(deviceId, itemName, "WARN", displayValue,
-                    $"Warning threshold ≥ {thresholdWarn}: {displayValue} {unit}".TrimEnd());
+                    $"Warning threshold ≥ {thresholdWarn}: {displayValue}");
         }
         else
         {
@@ -454,8 +454,8 @@ public abstract class ProtocolViewModelBase : ObservableBase
             if (!_logLimitReached)
             {
                 _logLimitReached = true;
-                StatusText = Localization.Loc.T("vm_RecordingLimit", 100);
                 StopRecording();
+                StatusText = Localization.Loc.T("vm_RecordingLimit", 100);
             }
             return;
         }
