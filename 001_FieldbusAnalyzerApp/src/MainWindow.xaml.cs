@@ -14,7 +14,6 @@ namespace FieldbusAnalyzer.App
 
             // Each protocol view binds its own view model; SettingsView binds App.Prefs in XAML.
             var modbus = new ModbusViewModel();
-            App.ModbusVm = modbus;
             ModbusTab.DataContext   = modbus;
             BACnetTab.DataContext   = new BACnetViewModel();
             CanopenTab.DataContext  = new CanopenViewModel();

@@ -143,7 +143,6 @@ public class ProfinetViewModel : ProtocolViewModelBase
         _repo.Save(Devices);
     }
 
-    public void ForceSave() => _repo.Save(Devices);
     private void SaveNow() => SaveToDisk();
 
     // ── Commands ──────────────────────────────────────────────────────────────
