@@ -10,8 +10,7 @@ public static class CoreClientUtils
     {
         using var channel = Channel.OpenAsync(discoveryUrl, operationTimeout).GetAwaiter().GetResult();
         var endpoint = new EndpointDescription();
-        channel.Call(Service.GetEndpoints, _ => { }, r =>
-            (endpoint.EndpointUrl, endpoint.SecurityMode) = (r.ReadString(), (MessageSecurityMode)r.ReadByte()));
+        channel.Call(Service.GetEndpoints, _ => { }, r => endpoint.EndpointUrl = r.ReadString());
         endpoint.EndpointUrl = new UriBuilder(endpoint.EndpointUrl) { Host = new Uri(discoveryUrl).Host }.Uri.ToString();
         return endpoint;
     }

@@ -59,4 +59,6 @@ public class BaseDataVariableState(NodeState? parent) : NodeState(parent, NodeCl
     public StatusCode StatusCode { get; set; }
     public DateTime Timestamp { get; set; }
     public NodeValueEventHandler? OnWriteValue { get; set; }
+    // Where set, a read gives its result in place of Value.
+    internal Func<object>? ReadValue { get; init; }
 }

@@ -7,8 +7,8 @@ using System.Net.Sockets;
 
 namespace Opc.Ua.Server;
 
-// NamespaceUris: 0 is the OPC UA namespace, 1 the server's application URI.
-public interface IServerInternal { IList<string> NamespaceUris { get; } }
+// NamespaceUris: 0 is the OPC UA namespace, 1 the server's application URI. StartTime: UTC, set by Start.
+public interface IServerInternal { IList<string> NamespaceUris { get; } DateTime StartTime { get; } }
 
 public sealed class ServerProperties
 {
@@ -49,15 +49,24 @@ public class CustomNodeManager2
     private sealed class Context : ISystemContext;
 }
 
-// Namespace 0: the Objects folder.
-internal sealed class CoreNodeManager(IServerInternal server, ApplicationConfiguration configuration)
-    : CustomNodeManager2(server, configuration, StandardServer.OpcUaNamespace)
+// Namespace 0: the Objects folder, and ServerStatus (i=2256) with its CurrentTime (i=2258), whose
+// values are the server's state at each read (the stand-in gives ServerStatus as text).
+internal sealed class CoreNodeManager : CustomNodeManager2
 {
+    private readonly IServerInternal _server;
+
+    public CoreNodeManager(IServerInternal server, ApplicationConfiguration configuration)
+        : base(server, configuration, StandardServer.OpcUaNamespace) => _server = server;
+
     protected override NodeStateCollection LoadPredefinedNodes(ISystemContext context)
     {
         var objects = new FolderState(null);
         objects.Create(context, ObjectIds.ObjectsFolder, new QualifiedName("Objects"), new LocalizedText("Objects"), false);
-        return [objects];
+        var status = new BaseDataVariableState(null) { ReadValue = () => $"Running since {_server.StartTime:O}" };
+        status.Create(context, new NodeId(2256u), new QualifiedName("ServerStatus"), new LocalizedText("ServerStatus"), false);
+        var currentTime = new BaseDataVariableState(status) { ReadValue = () => DateTime.UtcNow };
+        currentTime.Create(context, new NodeId(2258u), new QualifiedName("CurrentTime"), new LocalizedText("CurrentTime"), false);
+        return [objects, status, currentTime];
     }
 }
 
@@ -90,7 +99,7 @@ public class MasterNodeManager
         if (node == null) return new DataValue { StatusCode = StatusCodes.BadNodeIdUnknown };
         if (node is not BaseDataVariableState v || attributeId != Attributes.Value)
             return new DataValue { StatusCode = StatusCodes.BadAttributeIdInvalid };
-        lock (owner.Lock) return new DataValue { Value = v.Value, StatusCode = v.StatusCode };
+        lock (owner.Lock) return new DataValue { Value = v.ReadValue != null ? v.ReadValue() : v.Value, StatusCode = v.StatusCode };
     }
 
     internal StatusCode Write(NodeId id, uint attributeId, object? value)
@@ -128,6 +137,8 @@ public class StandardServer : IServerInternal
     private readonly List<TcpClient> _clients = [];
     private List<string> _namespaceUris = [];
     IList<string> IServerInternal.NamespaceUris => _namespaceUris;
+    private DateTime _startTime;
+    DateTime IServerInternal.StartTime => _startTime;
     private TcpListener? _listener;
 
     protected virtual MasterNodeManager CreateMasterNodeManager(IServerInternal server, ApplicationConfiguration configuration) =>
@@ -140,6 +151,7 @@ public class StandardServer : IServerInternal
     {
         var baseAddress = configuration.ServerConfiguration!.BaseAddresses[0];
         _namespaceUris = [OpcUaNamespace, configuration.ApplicationUri];
+        _startTime = DateTime.UtcNow;
         var master = CreateMasterNodeManager(this, configuration);
         master.Startup();
         var listener = new TcpListener(IPAddress.Loopback, Wire.Address(baseAddress).Port);
@@ -184,7 +196,6 @@ public class StandardServer : IServerInternal
                 {
                     case Service.GetEndpoints:
                         w.Write(baseAddress);
-                        w.Write((byte)MessageSecurityMode.None);
                         break;
                     case Service.Read:
                         w.Write(n = r.ReadInt32());

@@ -37,17 +37,17 @@ public sealed class NodeId
 }
 
 // The stand-in resolves local ids only.
-public sealed class ExpandedNodeId(NodeId nodeId, string? namespaceUri)
+public sealed class ExpandedNodeId
 {
-    internal NodeId Local { get; } = nodeId;
-    public string? NamespaceUri { get; } = namespaceUri;
+    public ExpandedNodeId(NodeId nodeId, string? namespaceUri) => Local = nodeId;
+    internal NodeId Local { get; }
     public override string ToString() => Local.ToString();
 }
 
-public sealed class QualifiedName(string name, ushort namespaceIndex = 0)
+public sealed class QualifiedName
 {
-    public string Name { get; } = name;
-    public ushort NamespaceIndex { get; } = namespaceIndex;
+    public QualifiedName(string name, ushort namespaceIndex = 0) => Name = name;
+    public string Name { get; }
 }
 public sealed class LocalizedText(string text) { public string Text { get; } = text; }
 
@@ -109,11 +109,11 @@ public static class Attributes { public const uint Value = 13; }
 public static class AccessLevels { public const byte CurrentRead = 1, CurrentWrite = 2, CurrentReadOrWrite = 3; }
 public static class ValueRanks { public const int Scalar = -1; }
 
-public enum NodeClass { Unspecified = 0, Object = 1, Variable = 2, Method = 4 }
-public enum TimestampsToReturn { Source, Server, Both, Neither }
-public enum BrowseDirection { Forward, Inverse, Both }
+public enum NodeClass { Object = 1, Variable = 2 }
+public enum TimestampsToReturn { Both }
+public enum BrowseDirection { Forward }
 public enum ApplicationType { Server, Client }
-public enum MessageSecurityMode { Invalid, None }
+public enum MessageSecurityMode { None }
 public enum UserTokenType { Anonymous }
 
 public sealed class RequestHeader;
@@ -142,7 +142,7 @@ public sealed class ReferenceDescription
 }
 public sealed class ReferenceDescriptionCollection : List<ReferenceDescription>;
 
-// Configuration. Certificates and security settings are kept, not applied: the stand-in's
+// Configuration. Certificates and security settings are taken, not applied: the stand-in's
 // transport has no security.
 
 public sealed class ApplicationConfiguration
@@ -190,9 +190,9 @@ public sealed class ServerConfiguration
 
 public sealed class ServerSecurityPolicy { public MessageSecurityMode SecurityMode { get; set; } public string SecurityPolicyUri { get; set; } = ""; }
 
-public sealed class UserTokenPolicy(UserTokenType tokenType) { public UserTokenType TokenType { get; } = tokenType; }
+public sealed class UserTokenPolicy { public UserTokenPolicy(UserTokenType tokenType) { } }
 
-public sealed class EndpointDescription { public string EndpointUrl { get; set; } = ""; public MessageSecurityMode SecurityMode { get; set; } }
+public sealed class EndpointDescription { public string EndpointUrl { get; set; } = ""; }
 
 public sealed class EndpointConfiguration
 {
@@ -203,12 +203,12 @@ public sealed class EndpointConfiguration
 
 public sealed class ConfiguredEndpointCollection;
 
-public sealed class ConfiguredEndpoint(ConfiguredEndpointCollection? collection, EndpointDescription description,
-                                       EndpointConfiguration configuration)
+public sealed class ConfiguredEndpoint
 {
-    public ConfiguredEndpointCollection? Collection { get; } = collection;
-    public EndpointDescription Description { get; } = description;
-    public EndpointConfiguration Configuration { get; } = configuration;
+    public ConfiguredEndpoint(ConfiguredEndpointCollection? collection, EndpointDescription description,
+                              EndpointConfiguration configuration) => (Description, Configuration) = (description, configuration);
+    public EndpointDescription Description { get; }
+    public EndpointConfiguration Configuration { get; }
 }
 
 public interface IUserIdentity;

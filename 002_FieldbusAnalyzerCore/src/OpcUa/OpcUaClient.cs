@@ -192,12 +192,9 @@ public static class OpcUaClient
     private static string FormatValue(object? v, OpcUaNode node)
     {
         if (v == null) return "null";
-        if (double.TryParse(v.ToString(), NumberStyles.Any,
+        if (double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Any,
             CultureInfo.InvariantCulture, out double d))
-        {
-            d = d * node.Scale + node.Offset;
-            return string.IsNullOrEmpty(node.Unit) ? $"{d:G6}" : $"{d:G6} {node.Unit}";
-        }
+            return Common.ValueDisplay.Format(d, null, node.Scale, node.Offset, node.Unit);
         return v.ToString() ?? "";
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using FieldbusAnalyzer.Core.OpcUa;
@@ -43,6 +44,44 @@ public class OpcUaClientTests
             Assert.Equal(OpcUaSlave.DefaultNodeIds, vars.Select(v => v.NodeId));
             Assert.All(vars, v => Assert.Equal("Variable", v.NodeClass));
             Assert.Equal("Bool_0", vars[0].DisplayName);
+        }
+        finally { OpcUaClient.Disconnect(device.Id); }
+    }
+
+    [Fact]
+    public async Task ReadsAFloatWithTheInvariantDecimalPointOnAGermanMachine()
+    {
+        int port = FreePort.Tcp();
+        using var slave = new OpcUaSlave(port);
+        await slave.StartAsync();
+        var node = new OpcUaNode { NodeId = "ns=2;s=Float_0", DataType = OpcUaDataType.Float };
+        var device = Device(port, node);
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Assert.IsType<OpcUaResult.Success>(await OpcUaClient.WriteNodeAsync(node, device, "3.25"));
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal("3.25", Assert.IsType<OpcUaResult.Success>((await OpcUaClient.ReadAllAsync(device))[node.Id]).Display);
+        }
+        finally { CultureInfo.CurrentCulture = culture; OpcUaClient.Disconnect(device.Id); }
+    }
+
+    [Fact]
+    public async Task ARunningSlaveAnswersServerStatusAndCurrentTime()
+    {
+        int port = FreePort.Tcp();
+        using var slave = new OpcUaSlave(port);
+        await slave.StartAsync();
+        var status = new OpcUaNode { NodeId = "ns=0;i=2256" };
+        var time   = new OpcUaNode { NodeId = "ns=0;i=2258" };
+        var device = Device(port, status, time);
+        try
+        {
+            var read = await OpcUaClient.ReadAllAsync(device);
+            Assert.StartsWith("Running", Assert.IsType<OpcUaResult.Success>(read[status.Id]).Display);
+            var now = Assert.IsType<DateTime>(Assert.IsType<OpcUaResult.Success>(read[time.Id]).Value);
+            Assert.InRange(now, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
         }
         finally { OpcUaClient.Disconnect(device.Id); }
     }
