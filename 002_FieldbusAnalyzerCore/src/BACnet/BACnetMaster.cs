@@ -10,7 +10,7 @@ namespace FieldbusAnalyzer.Core.BACnet;
 
 /// <summary>
 /// BACnet/IP client: confirmed ReadProperty / WriteProperty to one device, and Who-Is discovery.
-/// Each call uses its own UDP socket on an ephemeral port, so replies come back to it.
+/// Each request uses its own UDP socket on an ephemeral port, so replies come back to it.
 /// </summary>
 public static class BACnetMaster
 {
@@ -44,14 +44,17 @@ public static class BACnetMaster
         }
         var apdu = Request(WriteProperty, obj);
         Opening(apdu, 3);
-        AppValue(apdu, value);
+        // A binary Present_Value is Enumerated (inactive 0, active 1), so a Boolean object's value goes out as such.
+        AppValue(apdu, value.Value is bool b ? new BACnetValue(BACnetDataType.Enumerated, b ? 1u : 0u) : value);
         Closing(apdu, 3);
         return RequestAsync(device, obj, apdu, timeoutMs, _ => new BACnetResult.Success(value.Value, Format(value, obj)));
     }
 
     /// <summary>
     /// Sends Who-Is to the broadcast address and collects I-Am replies for timeoutMs. The defaults
-    /// are the standard's (limited broadcast, UDP 47808).
+    /// are the standard's (limited broadcast, UDP 47808). It listens on that port, shared with
+    /// address reuse, so I-Am broadcasts to it arrive too; where the port can't be had, on an
+    /// ephemeral port, which hears only replies sent straight back.
     /// </summary>
     public static async Task<List<DiscoveredBACnetDevice>> DiscoverDevicesAsync(int timeoutMs,
         string broadcastAddress = "255.255.255.255", int port = DefaultPort)
@@ -63,7 +66,7 @@ public static class BACnetMaster
         string? error = null;
         try
         {
-            using var udp = new UdpClient(0) { EnableBroadcast = true };
+            using var udp = DiscoverySocket(port);
             await udp.SendAsync(request, new IPEndPoint(IPAddress.Parse(broadcastAddress), port)).ConfigureAwait(false);
             using var cts = new CancellationTokenSource(timeoutMs);
             while (true)
@@ -97,6 +100,22 @@ public static class BACnetMaster
             ProtocolTracer.Record(new TraceFrame(start, broadcastAddress, port, request, [],
                 sw.ElapsedMilliseconds, true, error, Protocol: "BACnet"));
         return found;
+    }
+
+    private static UdpClient DiscoverySocket(int port)
+    {
+        var udp = new UdpClient { EnableBroadcast = true };
+        try
+        {
+            udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+            return udp;
+        }
+        catch (SocketException)
+        {
+            udp.Dispose();
+            return new UdpClient(0) { EnableBroadcast = true };
+        }
     }
 
     /// <summary>Confirmed request header (unsegmented, accepts up to 1476 octets) with object and property.</summary>
@@ -156,7 +175,7 @@ public static class BACnetMaster
         {
             result = new BACnetResult.Error("Socket error: " + ex.Message);
         }
-        catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException)
+        catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or ArgumentOutOfRangeException)
         {
             result = new BACnetResult.Error(response.Length > 0 ? "Malformed reply: " + ex.Message : ex.Message);
         }

@@ -23,10 +23,10 @@ public class BACnetSlave : IDisposable
     private readonly Dictionary<(BACnetObjectType Type, uint Instance), BACnetValue> _presentValues = new();
     private UdpClient? _udp;
     private CancellationTokenSource? _cts;
+    private bool _running;
 
     public int  Port           { get; }
     public uint DeviceInstance { get; }
-    public bool IsRunning      { get; private set; }
     private string DeviceName  => $"FieldbusAnalyzer Slave {DeviceInstance}";
 
     public event Action<string>?              OnLog;
@@ -49,21 +49,21 @@ public class BACnetSlave : IDisposable
 
     public void Start()
     {
-        if (IsRunning) return;
+        if (_running) return;
         // Bound to every address, so broadcasts (Who-Is) arrive as well as unicasts.
         _udp = new UdpClient(new IPEndPoint(IPAddress.Any, Port)) { EnableBroadcast = true };
         _cts = new CancellationTokenSource();
-        IsRunning = true;
+        _running = true;
         Log($"Slave started on UDP port {Port}, device {DeviceInstance}");
         _ = ReceiveLoopAsync(_udp, _cts.Token);
     }
 
     public void Stop()
     {
-        if (!IsRunning) return;
+        if (!_running) return;
         _cts?.Cancel();
         _udp?.Dispose();
-        IsRunning = false;
+        _running = false;
         Log("Slave stopped");
     }
 
