@@ -451,9 +451,9 @@ public class CanopenViewModel : ProtocolViewModelBase
     {
         if (SelectedNode == null) return;
         StatusText = "Scanning…";
-        // Scans from the selected node's address and port with a timeout of 2000, so a node has to
-        // be selected first.
-        var found = await CanopenController.ScanNodesAsync(SelectedNode.Ip, SelectedNode.Port, 2000);
+        // Scans from the selected node's address, port and transport with a timeout of 2000, so a
+        // node has to be selected first.
+        var found = await CanopenController.ScanNodesAsync(SelectedNode.Ip, SelectedNode.Port, 2000, SelectedNode.ConnectionType);
         StatusText = $"Found {found.Length} node(s): {string.Join(", ", found.Select(n => $"Node {n.NodeId} [{n.NmtState}]"))}";
     }
 

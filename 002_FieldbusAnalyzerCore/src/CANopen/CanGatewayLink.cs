@@ -6,14 +6,14 @@ namespace FieldbusAnalyzer.Core.CANopen;
 
 /// <summary>A CAN frame in the gateway's fixed 13-byte form: flags (bit 7 extended, bit 6 remote
 /// request, bits 0-3 data length), the identifier high byte first, 8 data bytes.</summary>
-internal readonly record struct CanFrame(uint CanId, byte[] Data, bool Rtr = false, bool Extended = false)
+internal readonly record struct CanFrame(uint CanId, byte[] Data, bool Rtr = false)
 {
     public const int Size = 13;
 
     public byte[] ToBytes()
     {
         var b = new byte[Size];
-        b[0] = (byte)((Extended ? 0x80 : 0) | (Rtr ? 0x40 : 0) | Math.Min(Data.Length, 8));
+        b[0] = (byte)((Rtr ? 0x40 : 0) | Math.Min(Data.Length, 8));
         BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(1), CanId);
         Data.AsSpan(0, Math.Min(Data.Length, 8)).CopyTo(b.AsSpan(5));
         return b;
@@ -24,7 +24,7 @@ internal readonly record struct CanFrame(uint CanId, byte[] Data, bool Rtr = fal
         int dlc = Math.Min(b[0] & 0x0F, 8);
         bool rtr = (b[0] & 0x40) != 0;
         return new CanFrame(BinaryPrimitives.ReadUInt32BigEndian(b[1..]),
-            rtr ? new byte[dlc] : b.Slice(5, dlc).ToArray(), rtr, (b[0] & 0x80) != 0);
+            rtr ? new byte[dlc] : b.Slice(5, dlc).ToArray(), rtr);
     }
 }
 
