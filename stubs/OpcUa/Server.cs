@@ -178,7 +178,7 @@ public class StandardServer : IServerInternal
                 new Thread(() => Serve(client, master, baseAddress)) { IsBackground = true }.Start();
             }
         }
-        catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { }  // stopped
+        catch (Exception ex) when (ex is SocketException or ObjectDisposedException or InvalidOperationException) { }  // stopped
     }
 
     private void Serve(TcpClient client, MasterNodeManager master, string baseAddress)

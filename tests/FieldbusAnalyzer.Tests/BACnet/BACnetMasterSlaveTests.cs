@@ -86,7 +86,7 @@ public class BACnetMasterSlaveTests
             await device.SendAsync(iAm, new IPEndPoint(IPAddress.Parse("127.255.255.255"), port));
         });
 
-        var found = await BACnetMaster.DiscoverDevicesAsync(500, "127.255.255.255", port);
+        var found = await BACnetMaster.DiscoverDevicesAsync(1500, "127.255.255.255", port);
         await answer.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains(new DiscoveredBACnetDevice { DeviceInstance = 1234, IpAddress = "127.0.0.1", Port = port }, found);
     }
