@@ -1,6 +1,6 @@
 // Stand-in for the OPC UA .NET SDK (Opc.Ua), which no registry here serves: the node states a
-// node manager builds its address space from. A node made with a parent is that parent's child
-// (as HasComponent in the SDK); other (hierarchical) references come from AddReference.
+// node manager builds its address space from. A node is a child of the node it is added to with
+// AddChild (as HasComponent in the SDK); other (hierarchical) references come from AddReference.
 namespace Opc.Ua;
 
 public interface ISystemContext;
@@ -22,6 +22,7 @@ public sealed class NodeStateReference(NodeId referenceTypeId, bool isInverse, E
 public abstract class NodeState(NodeState? parent, NodeClass nodeClass)
 {
     internal readonly List<IReference> References = [];
+    internal readonly List<NodeState> Children = [];
 
     public NodeState? Parent { get; } = parent;
     public NodeClass NodeClass { get; } = nodeClass;
@@ -39,6 +40,8 @@ public abstract class NodeState(NodeState? parent, NodeClass nodeClass)
 
     public void AddReference(NodeId referenceTypeId, bool isInverse, ExpandedNodeId referencedId) =>
         References.Add(new NodeStateReference(referenceTypeId, isInverse, referencedId));
+
+    public void AddChild(NodeState child) => Children.Add(child);
 }
 
 public sealed class NodeStateCollection : List<NodeState>;

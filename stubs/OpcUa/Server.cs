@@ -66,6 +66,7 @@ internal sealed class CoreNodeManager : CustomNodeManager2
         status.Create(context, new NodeId(2256u), new QualifiedName("ServerStatus"), new LocalizedText("ServerStatus"), false);
         var currentTime = new BaseDataVariableState(status) { ReadValue = () => DateTime.UtcNow };
         currentTime.Create(context, new NodeId(2258u), new QualifiedName("CurrentTime"), new LocalizedText("CurrentTime"), false);
+        status.AddChild(currentTime);
         return [objects, status, currentTime];
     }
 }
@@ -119,18 +120,18 @@ public class MasterNodeManager
         }
     }
 
-    // Targets of forward references, then nodes made with this parent; null for an unknown node.
+    // Targets of forward references, then the node's children; null for an unknown node.
     internal List<NodeState>? Browse(NodeId id, uint nodeClassMask)
     {
         var node = Find(id, out _);
         return node?.References.Where(r => !r.IsInverse).Select(r => Find(r.TargetId.Local, out _))
-            .Concat(_managers.SelectMany(m => m.Nodes).Where(n => n.Parent == node))
+            .Concat(node.Children)
             .OfType<NodeState>()
             .Where(n => nodeClassMask == 0 || (nodeClassMask & (uint)n.NodeClass) != 0).ToList();
     }
 }
 
-public class StandardServer : IServerInternal
+public class StandardServer : IServerInternal, IDisposable
 {
     internal const string OpcUaNamespace = "http://opcfoundation.org/UA/";
 
@@ -166,6 +167,8 @@ public class StandardServer : IServerInternal
         _listener = null;
         lock (_clients) { foreach (var c in _clients) c.Dispose(); _clients.Clear(); }
     }
+
+    public void Dispose() => Stop();
 
     private void Accept(TcpListener listener, MasterNodeManager master, string baseAddress)
     {

@@ -17,12 +17,15 @@ public static class ModbusMaster
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static int _transactionId;
 
-    /// <summary>Reads every detail over one connection; results are keyed by detail Id.</summary>
+    /// <summary>
+    /// Reads every detail over one connection; results are keyed by detail Id. The details are
+    /// taken as they are at the start, so one added meanwhile waits for the next read.
+    /// </summary>
     public static async Task<Dictionary<string, ModbusResult>> ReadAllAsync(ModbusStructure structure)
     {
         var results = new Dictionary<string, ModbusResult>();
         using var link = new Link(structure);
-        foreach (var detail in structure.Details)
+        foreach (var detail in structure.Details.ToList())
             results[detail.Id] = await ReadAsync(link, detail);
         return results;
     }

@@ -79,7 +79,8 @@ public static class OpcUaClient
         }
         catch (Exception ex)
         {
-            InvalidateSession(device.Id);
+            // A value or node id that does not parse leaves the session as it is.
+            if (ex is not (FormatException or OverflowException)) InvalidateSession(device.Id);
             return new OpcUaResult.Error(ex.Message);
         }
     }
@@ -148,8 +149,10 @@ public static class OpcUaClient
         var session = await Session.Create(config, configured, false,
             "FieldbusAnalyzer", 60_000, userIdentity, null).ConfigureAwait(false);
 
-        _sessions[device.Id] = session;
-        return session;
+        // A concurrent call that stored its session first wins; this one is closed.
+        var stored = _sessions.GetOrAdd(device.Id, session);
+        if (stored != session) { try { session.Close(); session.Dispose(); } catch { } }
+        return stored;
     }
 
     private static void InvalidateSession(string deviceId)
@@ -175,9 +178,9 @@ public static class OpcUaClient
                 SecurityConfiguration = new SecurityConfiguration
                 {
                     ApplicationCertificate = new CertificateIdentifier(),
-                    AutoAcceptUntrustedCertificates = true,
-                    RejectSHA1SignedCertificates    = false,
-                    MinimumCertificateKeySize       = 1024
+                    AutoAcceptUntrustedCertificates = false,
+                    RejectSHA1SignedCertificates    = true,
+                    MinimumCertificateKeySize       = 2048
                 },
                 TransportQuotas = new TransportQuotas { OperationTimeout = 15_000 },
                 ClientConfiguration = new ClientConfiguration { DefaultSessionTimeout = 60_000 }

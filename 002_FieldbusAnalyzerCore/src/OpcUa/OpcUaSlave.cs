@@ -96,7 +96,7 @@ public class OpcUaSlave : IDisposable
 
     public void Stop()
     {
-        try { _server?.Stop(); } catch { }
+        try { _server?.Stop(); _server?.Dispose(); } catch { }
         _server = null;
         IsRunning = false;
         Log("OPC UA Slave gestoppt");
@@ -175,6 +175,7 @@ internal sealed class SlaveNodeManager : CustomNodeManager2
                 variable.StatusCode       = StatusCodes.Good;
                 variable.Timestamp        = DateTime.UtcNow;
                 variable.OnWriteValue     = HandleWriteValue;
+                folder.AddChild(variable);
 
                 _nodes[name] = variable;
                 AddPredefinedNode(SystemContext, variable);

@@ -38,7 +38,7 @@ public static class ProfinetMaster
         {
             await UseAsync(device, TsapSlot(device), TimeoutMs, (s, session) =>
             {
-                foreach (var m in device.Modules) output[m.Id] = Hint(device, ReadModule(s, session, m, device));
+                foreach (var m in device.Modules.ToList()) output[m.Id] = Hint(device, ReadModule(s, session, m, device));
                 return true;
             }).ConfigureAwait(false);
         }

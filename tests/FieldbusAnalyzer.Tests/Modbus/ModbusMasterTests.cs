@@ -84,6 +84,22 @@ public class ModbusMasterTests
         Assert.IsType<ModbusResult.Error>(await ModbusMaster.WriteDetailAsync(s.Details[1], s, [1]));
     }
 
+    [Fact]
+    public async Task ADetailAddedDuringAReadWaitsForTheNextRead()
+    {
+        var slave = ModbusSlaveTests.StartSlave();
+        slave.ResponseDelayMs = 300;
+        try
+        {
+            var s = At(slave.Port, new ModbusDetail());
+            var reading = ModbusMaster.ReadAllAsync(s);
+            await Task.Delay(100);
+            s.Details.Add(new ModbusDetail());
+            Assert.Equal([s.Details[0].Id], (await reading).Keys);
+        }
+        finally { slave.Stop(); }
+    }
+
     [Theory]
     // 26 unscaled by Scale 2 and Offset 1 is 12.5f, bytes 41 48 00 00.
     [InlineData(BigEndian, 0x4148, 0x0000)]
