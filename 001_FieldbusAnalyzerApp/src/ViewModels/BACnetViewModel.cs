@@ -199,12 +199,12 @@ public class BACnetViewModel : ProtocolViewModelBase
 
     private async System.Threading.Tasks.Task ReadOnceAsync()
     {
-        if (SelectedDevice is null) return;
+        if (SelectedDevice is not { } device) return;
         StatusText = "Reading…";
-        var results = await ReadAllAsync(SelectedDevice);
+        var results = await ReadAllAsync(device);
         UpdateRows(results, false);
         WriteLogEntries(results);
-        CheckAlarms(SelectedDevice, results);
+        CheckAlarms(device, results);
         StatusText = $"Read complete — {DateTime.Now:HH:mm:ss}";
     }
 
@@ -212,7 +212,8 @@ public class BACnetViewModel : ProtocolViewModelBase
     {
         var results = new Dictionary<string, BACnetResult>();
         // Objects are read one after another, so a full read takes the sum of all object timeouts.
-        foreach (var obj in device.Objects)
+        // The list is copied first, so objects added or removed meanwhile wait for the next read.
+        foreach (var obj in device.Objects.ToList())
             results[obj.Id] = await BACnetMaster.ReadPropertyAsync(device, obj);
         return results;
     }

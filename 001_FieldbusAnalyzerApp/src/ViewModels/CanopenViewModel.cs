@@ -257,10 +257,11 @@ public class CanopenViewModel : ProtocolViewModelBase
             Nodes.Add(n); added++;
         }
         SaveToDisk();
-        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
         // Selects the last node in the list, which is the last node added, and that switches the
-        // object table to it.
+        // object table to it. The summary comes after it, replacing the "Polling stopped" that the
+        // selection shows.
         if (added > 0) SelectedNode = Nodes.Last();
+        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
     }
 
     // ── Node management ───────────────────────────────────────────
@@ -352,12 +353,14 @@ public class CanopenViewModel : ProtocolViewModelBase
 
     private async Task ReadOnceAsync()
     {
-        if (SelectedNode == null) return;
+        if (SelectedNode is not { } node) return;
         // Saves before reading, so edits made in the table are on disk before network traffic
         // begins.
         SaveToDisk();
         StatusText = "Reading…";
-        var results = await CanopenController.ReadAllObjectsAsync(SelectedNode);
+        var results = await CanopenController.ReadAllObjectsAsync(node);
+        // A node changed or removed during the read gets none of its results.
+        if (SelectedNode != node) return;
         // Rows are bound to the UI, so they are updated on the dispatcher thread.
         System.Windows.Application.Current.Dispatcher.Invoke(() => UpdateObjectRows(results, false));
         StatusText = $"Read complete — {DateTimeOffset.Now:HH:mm:ss}";
@@ -371,14 +374,15 @@ public class CanopenViewModel : ProtocolViewModelBase
         // Any earlier source is just replaced; StopPolling only cancels it and never disposes it.
         _pollCts = new CancellationTokenSource();
         var token = _pollCts.Token;
+        // The node is captured once; a change of selection stops polling, and a pass still in
+        // flight then drops its results.
+        var node = SelectedNode;
         _ = Task.Run(async () =>
         {
             while (!token.IsCancellationRequested)
             {
-                // SelectedNode is read on every pass rather than captured once; a change of
-                // selection stops polling anyway.
-                var results = await CanopenController.ReadAllObjectsAsync(SelectedNode);
-                System.Windows.Application.Current.Dispatcher.Invoke(() => UpdateObjectRows(results, OnChangeOnly));
+                var results = await CanopenController.ReadAllObjectsAsync(node);
+                System.Windows.Application.Current.Dispatcher.Invoke(() => { if (!token.IsCancellationRequested) UpdateObjectRows(results, OnChangeOnly); });
                 // The ContinueWith swallows the cancellation from the delay, so stopping ends the
                 // loop at the check instead of faulting the task.
                 await Task.Delay(PollIntervalMs, token).ContinueWith(_ => { });
@@ -485,7 +489,9 @@ public class CanopenViewModel : ProtocolViewModelBase
                 ? ((CanopenResult.Success)res).Display
                 : $"Err: {((CanopenResult.Error)res).Message}";
 
-            // Errors always get through, so a failure is never hidden behind a cached value.
+            // Errors always get through, so a failure is never hidden behind a cached value, and
+            // drop the cached value, so the next success shows even when it is the old value.
+            if (!isSuccess) _lastDisplayValues.Remove(row.Obj.Id);
             if (applyOnChangeFilter && isSuccess)
             {
                 // When the value is unchanged, the row, the alarm check and the recording are all

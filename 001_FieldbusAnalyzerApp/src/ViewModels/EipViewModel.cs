@@ -326,20 +326,23 @@ public class EipViewModel : ProtocolViewModelBase
             added++;
         }
         SaveToDisk();
-        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
         // Devices.Last() is the last device just added, since duplicates are skipped rather than
-        // appended.
+        // appended. It is selected first, so the summary replaces the "Polling stopped" that the
+        // selection shows.
         if (added > 0) SelectedDevice = Devices.Last();
+        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
     }
 
     // ── Protocol operations ───────────────────────────────────────────────────
 
     private async Task ReadOnceAsync()
     {
-        if (SelectedDevice is null) return;
+        if (SelectedDevice is not { } device) return;
         SaveToDisk();
         StatusText = "Reading…";
-        var results = await EipMaster.ReadAllAsync(SelectedDevice);
+        var results = await EipMaster.ReadAllAsync(device);
+        // A device changed or removed during the read gets none of its results.
+        if (SelectedDevice != device) return;
         Application.Current.Dispatcher.Invoke(() => { UpdateTagRows(results); });
         StatusText = $"Read complete — {DateTimeOffset.Now:HH:mm:ss}";
     }
@@ -352,16 +355,17 @@ public class EipViewModel : ProtocolViewModelBase
         _pollCts = new CancellationTokenSource();
         var token = _pollCts.Token;
 
-        // The loop reads SelectedDevice and OnChangeOnly again on every pass. Changing the
-        // selection stops polling through OnSelectedDeviceChanged, but a pass already in flight
-        // may still read the previous device.
+        // The loop polls the device selected at its start and reads OnChangeOnly again on every
+        // pass. Changing the selection stops polling through OnSelectedDeviceChanged, and a pass
+        // already in flight then drops its results.
+        var device = SelectedDevice;
         _ = Task.Run(async () =>
         {
             while (!token.IsCancellationRequested)
             {
-                var results = await EipMaster.ReadAllAsync(SelectedDevice);
+                var results = await EipMaster.ReadAllAsync(device);
                 // Rows are bound to the DataGrid, so they must be updated on the UI thread.
-                Application.Current.Dispatcher.Invoke(() => { UpdateTagRows(results, applyOnChangeFilter: OnChangeOnly); });
+                Application.Current.Dispatcher.Invoke(() => { if (!token.IsCancellationRequested) UpdateTagRows(results, applyOnChangeFilter: OnChangeOnly); });
                 // The continuation swallows the cancellation from Task.Delay, so StopPolling ends
                 // the loop at the while check and does not fault the task.
                 await Task.Delay(PollIntervalMs, token).ContinueWith(_ => { });
@@ -396,12 +400,22 @@ public class EipViewModel : ProtocolViewModelBase
             // all rows before marking this row with a check.
             var readResults = await EipMaster.ReadAllAsync(SelectedDevice);
             Application.Current.Dispatcher.Invoke(() => { UpdateTagRows(readResults); });
-            if (readResults.TryGetValue(row.Tag.Id, out var readResult)
-                && readResult is EipResult.Success ok)
+            readResults.TryGetValue(row.Tag.Id, out var readResult);
+            // Confirmed only when the readback shows the value just written; otherwise the row
+            // counts as an error.
+            var written = ((EipResult.Success)result).Display;
+            if (readResult is EipResult.Success ok && ok.Display == written)
+            {
                 row.DisplayValue = $"✓ {ok.Display}";
-            // Reported as confirmed even when the readback for this tag failed or was missing. In
-            // that case only the row's display is left unmarked.
-            StatusText = "Write confirmed ✓";
+                StatusText = "Write confirmed ✓";
+            }
+            else
+            {
+                row.IsError = true;
+                StatusText = readResult is EipResult.Success back
+                    ? $"Mismatch — written: {written}  read: {back.Display}"
+                    : $"Write OK, read-back failed: {(readResult as EipResult.Error)?.Message ?? "no response"}";
+            }
         }
         else
         {
@@ -465,9 +479,9 @@ public class EipViewModel : ProtocolViewModelBase
             var isSuccess = result is EipResult.Success;
             var newDisplay = isSuccess ? ((EipResult.Success)result).Display : $"Err: {((EipResult.Error)result).Message}";
 
-            // Only successful reads go through the change filter, so an error is always shown and
-            // an error never updates the remembered value. A tag that errors and then comes back
-            // with its old value is still skipped, because the last good value stays in the cache.
+            // Only successful reads go through the change filter, so an error is always shown. An
+            // error drops the remembered value, so a tag that comes back with its old value shows.
+            if (!isSuccess) _lastDisplayValues.Remove(row.Tag.Id);
             if (applyOnChangeFilter && isSuccess)
             {
                 if (_lastDisplayValues.TryGetValue(row.Tag.Id, out var last) && last == newDisplay)

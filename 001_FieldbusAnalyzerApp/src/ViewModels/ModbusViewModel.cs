@@ -338,6 +338,7 @@ public class ModbusViewModel : ProtocolViewModelBase
         }
         catch (Exception ex)
         {
+            _slave = null;
             StatusText = "Slave start failed: " + ex.Message;
         }
     }
@@ -410,9 +411,10 @@ public class ModbusViewModel : ProtocolViewModelBase
             added++;
         }
         SaveToDisk();
-        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
-        // New structures are appended, so Last is the final one added by this import.
+        // New structures are appended, so Last is the final one added by this import. It is
+        // selected first, so the summary replaces the "Polling stopped" that the selection shows.
         if (added > 0) SelectedStructure = Structures.Last();
+        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
     }
 
     // ---- Demo ----------------------------------------------------------
@@ -460,12 +462,12 @@ public class ModbusViewModel : ProtocolViewModelBase
     // ---- Read / Poll ---------------------------------------------------
     private async Task ReadOnceAsync()
     {
-        if (SelectedStructure == null) return;
+        if (SelectedStructure is not { } structure) return;
         StatusText = "Reading…";
-        var results = await ModbusMaster.ReadAllAsync(SelectedStructure);
+        var results = await ModbusMaster.ReadAllAsync(structure);
         UpdateTagRows(results, applyOnChangeFilter: false);
         WriteLogEntries(results);
-        CheckAlarms(SelectedStructure, results);
+        CheckAlarms(structure, results);
         foreach (var (id, res) in results) PushHistory(id, res);
         StatusText = $"Read complete — {DateTimeOffset.Now:HH:mm:ss}";
     }
@@ -707,8 +709,9 @@ public class ModbusViewModel : ProtocolViewModelBase
             var isError = result is ModbusResult.Error;
 
             // With the filter on, a row is only updated when its display values differ from the
-            // last successful read. An error compares as an empty list and is never cached, so
-            // after an error the next success always shows.
+            // last successful read. An error drops the cached values, so after an error the next
+            // success always shows.
+            if (isError) _lastDisplayValues.Remove(row.Detail.Id);
             if (applyOnChangeFilter)
             {
                 if (_lastDisplayValues.TryGetValue(row.Detail.Id, out var prev) &&

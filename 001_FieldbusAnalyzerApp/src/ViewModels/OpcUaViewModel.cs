@@ -362,21 +362,23 @@ namespace FieldbusAnalyzer.App.ViewModels
                 added++;
             }
             SaveToDisk();
-            StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
             // New servers are appended, so Last() is the final imported one. Selecting it rebuilds
-            // the rows and stops polling and recording.
+            // the rows and stops polling and recording, so the summary is set after it.
             if (added > 0) SelectedDevice = Devices.Last();
+            StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
         }
 
 
         private async Task ReadOnceAsync()
         {
-            if (SelectedDevice == null) return;
+            if (SelectedDevice is not { } device) return;
             // Pending edits are persisted before the server is contacted.
             SaveToDisk();
             StatusText = "Reading…";
 
-            var results = await OpcUaClient.ReadAllAsync(SelectedDevice);
+            var results = await OpcUaClient.ReadAllAsync(device);
+            // A server changed or removed during the read gets none of its results.
+            if (SelectedDevice != device) return;
 
             // Rows are bound to the UI, so updates are marshalled to the dispatcher thread.
             Application.Current.Dispatcher.Invoke(() => UpdateNodeRows(results));
@@ -392,15 +394,16 @@ namespace FieldbusAnalyzer.App.ViewModels
             // current loop.
             _pollCts   = new CancellationTokenSource();
             var token  = _pollCts.Token;
+            // The server is captured once. Changing the device calls StopPolling through
+            // OnSelectedDeviceChanged, which ends this loop, and a pass in flight drops its results.
+            var device = SelectedDevice;
 
             Task.Run(async () =>
             {
                 while (!token.IsCancellationRequested)
                 {
-                    // SelectedDevice is read again on every pass. Changing the device calls
-                    // StopPolling through OnSelectedDeviceChanged, which ends this loop.
-                    var results = await OpcUaClient.ReadAllAsync(SelectedDevice);
-                    Application.Current.Dispatcher.Invoke(() => UpdateNodeRows(results, applyOnChangeFilter: OnChangeOnly));
+                    var results = await OpcUaClient.ReadAllAsync(device);
+                    Application.Current.Dispatcher.Invoke(() => { if (!token.IsCancellationRequested) UpdateNodeRows(results, applyOnChangeFilter: OnChangeOnly); });
                     // The continuation swallows the cancellation of the delay, so Stop ends the
                     // loop through the while condition instead of an exception. PollIntervalMs is
                     // read on each pass, so changes apply without a restart.
@@ -572,8 +575,9 @@ namespace FieldbusAnalyzer.App.ViewModels
                     lastVal == displayVal)
                     continue;   // no change — keep old displayed value
 
-                // Only successful values are cached, so errors are always shown and the next
-                // success after an error is compared with the last good value.
+                // Only successful values are cached, so errors are always shown; an error drops
+                // the cached value, so the next success after it is always shown.
+                if (!isSuccess) _lastDisplayValues.Remove(row.Node.Id);
                 if (applyOnChangeFilter && isSuccess)
                     _lastDisplayValues[row.Node.Id] = displayVal;
 

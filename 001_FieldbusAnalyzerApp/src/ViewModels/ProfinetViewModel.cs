@@ -305,18 +305,19 @@ public class ProfinetViewModel : ProtocolViewModelBase
             added++;
         }
         SaveToDisk();
-        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
         if (added > 0) SelectedDevice = Devices.Last();
+        StatusText = $"Imported from {source}: {added} added, {skipped} skipped (duplicate ID)";
     }
 
     // ── Protocol operations ───────────────────────────────────────────────────
 
     private async Task ReadOnceAsync()
     {
-        if (SelectedDevice is null) return;
+        if (SelectedDevice is not { } device) return;
         SaveToDisk();
         StatusText = "Reading…";
-        var results = await ProfinetMaster.ReadAllAsync(SelectedDevice);
+        var results = await ProfinetMaster.ReadAllAsync(device);
+        if (SelectedDevice != device) return;
         Application.Current.Dispatcher.Invoke(() => { UpdateModuleRows(results); });
         StatusText = $"Read complete — {DateTimeOffset.Now:HH:mm:ss}";
     }
@@ -334,7 +335,7 @@ public class ProfinetViewModel : ProtocolViewModelBase
             while (!token.IsCancellationRequested && SelectedDevice is { } device)
             {
                 var results = await ProfinetMaster.ReadAllAsync(device);
-                Application.Current.Dispatcher.Invoke(() => { UpdateModuleRows(results, applyOnChangeFilter: OnChangeOnly); });
+                Application.Current.Dispatcher.Invoke(() => { if (!token.IsCancellationRequested) UpdateModuleRows(results, applyOnChangeFilter: OnChangeOnly); });
                 await Task.Delay(PollIntervalMs, token).ContinueWith(_ => { });
             }
         }, token);
@@ -451,6 +452,7 @@ public class ProfinetViewModel : ProtocolViewModelBase
             var isSuccess = result is ProfinetResult.Success;
             var newDisplay = isSuccess ? Display(result) : $"Err: {((ProfinetResult.Error)result).Message}";
 
+            if (!isSuccess) _lastDisplayValues.Remove(row.Module.Id);
             if (applyOnChangeFilter && isSuccess)
             {
                 if (_lastDisplayValues.TryGetValue(row.Module.Id, out var last) && last == newDisplay)
