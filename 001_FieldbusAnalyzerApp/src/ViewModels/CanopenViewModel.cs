@@ -489,8 +489,9 @@ public class CanopenViewModel : ProtocolViewModelBase
                 ? ((CanopenResult.Success)res).Display
                 : $"Err: {((CanopenResult.Error)res).Message}";
 
-            // Errors always get through, so a failure is never hidden behind a cached value, and
-            // drop the cached value, so the next success shows even when it is the old value.
+            // Errors always get through, so a failure is never hidden behind a cached value. An
+            // error also drops the cached value, so the next success shows even when it is the old
+            // value.
             if (!isSuccess) _lastDisplayValues.Remove(row.Obj.Id);
             if (applyOnChangeFilter && isSuccess)
             {
