@@ -295,7 +295,7 @@ public static class ModbusMaster
         {
             ModbusDataType.Int16 => (object)(short)bits,
             ModbusDataType.UInt16 => (ushort)bits,
-            ModbusDataType.Int32 => (int)(uint)bits,
+            ModbusDataType.Int32 => (int)bits,
             ModbusDataType.UInt32 => (uint)bits,
             ModbusDataType.Int64 => (long)bits,
             ModbusDataType.UInt64 => bits,

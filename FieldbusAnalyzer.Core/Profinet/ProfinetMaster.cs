@@ -23,7 +23,7 @@ public static class ProfinetMaster
     private const int ProbeTimeoutMs = 1000;
 
     private sealed record Session(int PduSize, string Info);
-    private readonly record struct Item(byte Ts, int Count, int Address, int Bytes);
+    private readonly record struct Item(byte TransportSize, int Count, int Address, int Bytes);
     private sealed class S7Exception(string message) : Exception(message);
 
     private static readonly ConcurrentDictionary<string, Session> Sessions = new();
@@ -181,8 +181,8 @@ public static class ProfinetMaster
             var ack = S7(s, host, port, [0xF0, 0, 0, 1, 0, 1, 0x03, 0xC0], []);
             if (HeaderError(ack) is { } he) throw new S7Exception($"Setup communication refused: {he}");
             if (ack.Length < 20) throw new S7Exception("Malformed setup reply");
-            int pdu = Be16(ack, 18), calling = Be16(ack, 14), called = Be16(ack, 16);
-            Sessions[key] = new Session(pdu, $"PDU {pdu} bytes, AmQ {calling}/{called}");
+            int pduSize = Be16(ack, 18), calling = Be16(ack, 14), called = Be16(ack, 16);
+            Sessions[key] = new Session(pduSize, $"PDU {pduSize} bytes, AmQ {calling}/{called}");
             return (tcp, s);
         }
         catch { tcp.Dispose(); throw; }
@@ -211,17 +211,17 @@ public static class ProfinetMaster
     /// <summary>One S7 job in a COTP data frame; returns the S7 reply PDU.</summary>
     private static byte[] S7(NetworkStream s, string ip, int port, byte[] param, byte[] data)
     {
-        var r = (ushort)Interlocked.Increment(ref _pduRef);
+        var pduRef = (ushort)Interlocked.Increment(ref _pduRef);
         var frame = new byte[17 + param.Length + data.Length];
         frame[0] = 3; frame[4] = 2; frame[5] = 0xF0; frame[6] = 0x80; frame[7] = 0x32; frame[8] = 1;
         BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(2), (ushort)frame.Length);
-        BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(11), r);
+        BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(11), pduRef);
         BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(13), (ushort)param.Length);
         BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(15), (ushort)data.Length);
         param.CopyTo(frame, 17);
         data.CopyTo(frame, 17 + param.Length);
         var pdu = Transact(s, ip, port, frame)[7..];
-        if (pdu.Length < 12 || pdu[0] != 0x32 || pdu[1] is not (2 or 3) || Be16(pdu, 4) != r || 12 + Be16(pdu, 6) + Be16(pdu, 8) > pdu.Length)
+        if (pdu.Length < 12 || pdu[0] != 0x32 || pdu[1] is not (2 or 3) || Be16(pdu, 4) != pduRef || 12 + Be16(pdu, 6) + Be16(pdu, 8) > pdu.Length)
             throw new S7Exception("Malformed S7 reply");
         return pdu;
     }
@@ -247,7 +247,7 @@ public static class ProfinetMaster
         for (var i = 0; i < items.Count; i++)
         {
             var o = 2 + 12 * i;
-            p[o] = 0x12; p[o + 1] = 0x0A; p[o + 2] = 0x10; p[o + 3] = items[i].Ts;
+            p[o] = 0x12; p[o + 1] = 0x0A; p[o + 2] = 0x10; p[o + 3] = items[i].TransportSize;
             BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(o + 4), (ushort)items[i].Count);
             BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(o + 6), (ushort)(m.Area == ProfinetArea.DB ? m.DbNumber : 0));
             p[o + 8] = m.Area.S7Code();
@@ -293,7 +293,7 @@ public static class ProfinetMaster
         {
             var it = items[i];
             // Data transport sizes: BIT counts bits, OCTET STRING (timers/counters) bytes, BYTE bits.
-            var (ts, len) = it.Ts == 0x01 ? ((byte)0x03, 1) : it.Ts is 0x1C or 0x1D ? ((byte)0x09, it.Bytes) : ((byte)0x04, it.Bytes * 8);
+            var (ts, len) = it.TransportSize == 0x01 ? ((byte)0x03, 1) : it.TransportSize is 0x1C or 0x1D ? ((byte)0x09, it.Bytes) : ((byte)0x04, it.Bytes * 8);
             data.AddRange([0, ts, (byte)(len >> 8), (byte)len]);
             data.AddRange(raw.AsSpan(at, it.Bytes).ToArray());
             at += it.Bytes;

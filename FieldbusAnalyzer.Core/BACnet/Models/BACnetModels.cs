@@ -50,7 +50,7 @@ public record BACnetDevice
     public string Id             { get; init; } = Guid.NewGuid().ToString();
     public string Name           { get; set; }  = "";
     public string IpAddress      { get; set; }  = "127.0.0.1";
-    public int    Port           { get; set; }  = 47808;
+    public int    Port           { get; set; }  = BACnetCodec.DefaultPort;
     public uint   DeviceInstance { get; set; }
     public List<BACnetObject> Objects { get; set; } = new();
 }
