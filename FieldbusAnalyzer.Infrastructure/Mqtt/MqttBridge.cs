@@ -39,7 +39,7 @@ public sealed class MqttBridge : IDisposable
         try
         {
             var message = new MqttApplicationMessageBuilder()
-                .WithTopic($"{TopicPrefix}/{Level(device)}/{Level(tag)}")
+                .WithTopic($"{TopicPrefix}/{TopicLevel(device)}/{TopicLevel(tag)}")
                 .WithPayload(value)
                 .Build();
             await _client.PublishAsync(message).ConfigureAwait(false);
@@ -57,5 +57,5 @@ public sealed class MqttBridge : IDisposable
 
     public void Dispose() => _client.Dispose();
 
-    private static string Level(string name) => name.Replace('/', '_').Replace('+', '_').Replace('#', '_');
+    private static string TopicLevel(string name) => name.Replace('/', '_').Replace('+', '_').Replace('#', '_');
 }

@@ -6,7 +6,6 @@ var kind = args.Length > 0 ? args[0].ToLowerInvariant() : "";
 var port = args.Length > 1 ? int.Parse(args[1]) : 0;
 IDisposable? device = kind switch
 {
-    // DEVICES
     "eip" => new FieldbusAnalyzer.Devices.Eip.EipAdapter(port),
     "canopen" => new FieldbusAnalyzer.Devices.Canopen.CanopenGateway(port),
     "s7" => new FieldbusAnalyzer.Devices.S7.S7Plc(port),

@@ -46,12 +46,12 @@ public sealed class AppDatabaseTests : IDisposable
         _db.UpdateSessionLocation(s, 48.1, 11.5);
         _db.EndSession(s);
 
-        var sums = _db.GetSessionSummaries(10);
-        Assert.Equal([other, s], sums.Select(x => x.Id));
-        Assert.Equal(("AHU 1", 2, 48.1, 11.5), (sums[1].DeviceName, sums[1].EntryCount, sums[1].Latitude, sums[1].Longitude));
-        Assert.NotNull(sums[1].EndTime);
-        Assert.Null(sums[0].EndTime);
-        Assert.Null(sums[0].Latitude);
+        var summaries = _db.GetSessionSummaries(10);
+        Assert.Equal([other, s], summaries.Select(x => x.Id));
+        Assert.Equal(("AHU 1", 2, 48.1, 11.5), (summaries[1].DeviceName, summaries[1].EntryCount, summaries[1].Latitude, summaries[1].Longitude));
+        Assert.NotNull(summaries[1].EndTime);
+        Assert.Null(summaries[0].EndTime);
+        Assert.Null(summaries[0].Latitude);
 
         var entries = _db.GetLogEntries(s, 10);
         Assert.Equal(["21.5", "timeout"], entries.Select(e => e.Value));

@@ -62,6 +62,6 @@ public class ProfinetMasterTests
         var live = await ProfinetMaster.ReadLiveListAsync(Device(plc) with { Slot = 3 });
         var e = Assert.Single(live);
         Assert.Equal(3, e.Address);
-        Assert.Contains("PDU 480", e.Info);
+        Assert.Contains($"PDU {S7Plc.PduSize}", e.Info);
     }
 }
