@@ -13,8 +13,7 @@ namespace FieldbusAnalyzer.App
             InitializeComponent();
 
             // Each protocol view binds its own view model; SettingsView binds App.Prefs in XAML.
-            var modbus = new ModbusViewModel();
-            ModbusTab.DataContext   = modbus;
+            ModbusTab.DataContext   = new ModbusViewModel();
             BACnetTab.DataContext   = new BACnetViewModel();
             CanopenTab.DataContext  = new CanopenViewModel();
             EipTab.DataContext      = new EipViewModel();

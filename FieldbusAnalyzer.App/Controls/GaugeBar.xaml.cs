@@ -6,8 +6,8 @@ using System.Windows.Media;
 namespace FieldbusAnalyzer.App.Controls;
 
 /// <summary>
-/// Barra di progresso visuale 0–100% con marcatori di soglia (warn/alarm).
-/// Nessuna libreria esterna — logica di colore pura WPF binding/style.
+/// Horizontal bar from Min to Max with warn and alarm threshold markers; no outside library, the
+/// fill colour is set in code.
 /// </summary>
 public partial class GaugeBar : UserControl
 {
@@ -124,8 +124,8 @@ public partial class GaugeBar : UserControl
         {
             // The marker is clamped like the fill, so a threshold outside Min–Max sits at the
             // nearest end of the bar.
-            double wf = Math.Clamp((ThresholdWarn.Value - Min) / range, 0, 1);
-            WarnMarker.Margin = new Thickness(wf * totalWidth, 0, 0, 0);
+            double warnFraction = Math.Clamp((ThresholdWarn.Value - Min) / range, 0, 1);
+            WarnMarker.Margin = new Thickness(warnFraction * totalWidth, 0, 0, 0);
             WarnMarker.Visibility = Visibility.Visible;
         }
         else
@@ -135,8 +135,8 @@ public partial class GaugeBar : UserControl
 
         if (ThresholdAlarm.HasValue)
         {
-            double af = Math.Clamp((ThresholdAlarm.Value - Min) / range, 0, 1);
-            AlarmMarker.Margin = new Thickness(af * totalWidth, 0, 0, 0);
+            double alarmFraction = Math.Clamp((ThresholdAlarm.Value - Min) / range, 0, 1);
+            AlarmMarker.Margin = new Thickness(alarmFraction * totalWidth, 0, 0, 0);
             AlarmMarker.Visibility = Visibility.Visible;
         }
         else

@@ -7,7 +7,7 @@ namespace FieldbusAnalyzer.App.ViewModels;
 public class BACnetObjectRow : ObservableBase
 {
     /// <summary>
-    /// Shows a dash until the first successful read or write replaces it.
+    /// Shows a dash until the first read or write result, value or error, replaces it.
     /// </summary>
     private string _displayValue = "—";
     private string _writeValue = "";
@@ -25,7 +25,7 @@ public class BACnetObjectRow : ObservableBase
         set => SetProperty(ref _displayValue, value);
     }
 
-    /// <summary>Value the user types to write. Pre-filled with last read value.</summary>
+    /// <summary>Value the user types to write.</summary>
     public string WriteValue
     {
         get => _writeValue;

@@ -180,8 +180,7 @@ public class CanopenViewModel : ProtocolViewModelBase
         _suppressSave = true;
         try
         {
-            var saved = _repo.Load();
-            foreach (var n in saved)
+            foreach (var n in _repo.Load())
             {
                 Nodes.Add(n);
             }

@@ -172,12 +172,12 @@ public abstract class ProtocolViewModelBase : ObservableBase
     {
         // Slashes and spaces become underscores and dots are dropped so the protocol name is
         // usable in a file name, e.g. "BACnet/IP" gives "bacnet_ip".
-        var protocols = ProtocolName.ToLowerInvariant().Replace("/", "_").Replace(" ", "_").Replace(".", "");
+        var protocol = ProtocolName.ToLowerInvariant().Replace("/", "_").Replace(" ", "_").Replace(".", "");
         var dlg = new SaveFileDialog
         {
             Title = "Export alarms to CSV",
             Filter = "CSV|*.csv|All files|*.*",
-            FileName = $"{protocols}_alarms.csv",
+            FileName = $"{protocol}_alarms.csv",
         };
         if (dlg.ShowDialog() != true) return;
         // Export takes every unacknowledged alarm, not just the 300 shown in the grid.

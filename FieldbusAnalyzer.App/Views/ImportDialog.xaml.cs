@@ -37,8 +37,8 @@ public partial class ImportDialog : Window
             return;
         }
 
-        // Only JsonException is caught; any other exception from deserialization escapes this
-        // handler and the dialog stays open without an error shown.
+        // Only JsonException is caught; any other exception from deserialization propagates out of
+        // this handler.
         try
         {
             // Support both array and single-object
